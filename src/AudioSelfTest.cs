@@ -176,7 +176,7 @@ internal static class AudioSelfTest
         began = Stopwatch.GetTimestamp();
         while ((elapsed = (Stopwatch.GetTimestamp() - began) / (double)Stopwatch.Frequency) < 0.55)
         {
-            owner.Audio.TickPlayback((float)elapsed, isPlaying: true, speed: 1f);
+            owner.Audio.TickPlayback((float)elapsed, shouldPlay: true, speed: 1f);
             yield return null;
         }
         // Within the 0.55 s window, more than 0.2 s of frames (rate / 5) must have been rendered.
@@ -190,7 +190,7 @@ internal static class AudioSelfTest
         owner.Audio.SeekPlayback(expected);
         Require(owner.Audio.PlaybackSeekVersion == seekVersion + 1,
             "Small explicit seek did not publish a DSP seek command");
-        owner.Audio.TickPlayback(expected, isPlaying: false, speed: 1f);
+        owner.Audio.TickPlayback(expected, shouldPlay: false, speed: 1f);
         owner.Audio.SeekPlayback(0.60f);
         yield return new WaitForSecondsRealtime(0.12f);
         // While paused, 120 ms of running would move the clock by 0.12, well beyond the 0.06
@@ -202,7 +202,7 @@ internal static class AudioSelfTest
         {
             // Feeds a clock running four times faster from 0.2. After 0.12 s it reaches about
             // 0.68, and the check only needs more than 0.40.
-            owner.Audio.TickPlayback(0.2f + (float)elapsed * 4f, isPlaying: true, speed: 4f);
+            owner.Audio.TickPlayback(0.2f + (float)elapsed * 4f, shouldPlay: true, speed: 4f);
             yield return null;
         }
         Require(owner.Audio.PlaybackClock > 0.40, "4x procedural playback clock did not advance");

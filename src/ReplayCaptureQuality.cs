@@ -2,6 +2,8 @@ using System;
 
 namespace RepoReplay
 {
+    public enum ReplayQuality { Low, Medium, High }
+
     public sealed class ReplayCaptureQuality
     {
         public readonly ReplayQuality Preset;

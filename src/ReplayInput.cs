@@ -5,6 +5,11 @@ using UnityEngine;
 
 namespace RepoReplay;
 
+internal enum ReplayAction { Record, Library, HideHud, PlayPause, Keyframe, Forward, Backward, Left, Right, Up, Down, Fast, Look, FovModifier }
+
+[Flags]
+internal enum ReplayModifiers { None = 0, Control = 1, Alt = 2, Shift = 4 }
+
 internal struct ReplayShortcut
 {
     internal KeyCode Key;

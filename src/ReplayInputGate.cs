@@ -195,7 +195,7 @@ namespace RepoReplay
             return false;
         }
 
-        private void Release()
+        internal void Release()
         {
             // Destroyed objects compare equal to null in Unity and are skipped. The maps are
             // cleared so the next activation records fresh states.

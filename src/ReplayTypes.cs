@@ -5,6 +5,7 @@ using System.IO;
 
 namespace RepoReplay
 {
+    public enum EntityKind : byte { Player, Enemy, Physics, Door, Interactive }
     public struct Vec3 { public float X, Y, Z; public Vec3(float x, float y, float z) { X = x; Y = y; Z = z; } public static Vec3 Zero { get { return new Vec3(0f, 0f, 0f); } } public static Vec3 One { get { return new Vec3(1f, 1f, 1f); } } }
     public struct Quat { public float X, Y, Z, W; public Quat(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; } public static Quat Identity { get { return new Quat(0f, 0f, 0f, 1f); } } }
     /// <summary>

@@ -1,0 +1,2 @@
+namespace BepInEx { internal class Placeholder {} }
+namespace BepInEx.Configuration { internal class Placeholder {} }
