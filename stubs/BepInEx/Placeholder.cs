@@ -1,2 +1,0 @@
-namespace BepInEx { internal class Placeholder {} }
-namespace BepInEx.Configuration { internal class Placeholder {} }

@@ -1,0 +1,56 @@
+// Stand-in for Unity's post-processing stack v2, written for this project: the camera layer, volumes, profiles and resources.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering.PostProcessing
+{
+    public sealed class PostProcessResources : ScriptableObject { }
+
+    public sealed class PostProcessProfile : ScriptableObject
+    {
+        public List<PostProcessEffectSettings> settings = new List<PostProcessEffectSettings>();
+
+        public T AddSettings<T>() where T : PostProcessEffectSettings => (T)AddSettings(CreateInstance<T>());
+
+        public PostProcessEffectSettings AddSettings(PostProcessEffectSettings effect)
+        {
+            if (effect == null) throw new ArgumentNullException(nameof(effect));
+            foreach (var existing in settings)
+                if (existing != null && existing.GetType() == effect.GetType())
+                    throw new InvalidOperationException("Effect already exists in the stack");
+            settings.Add(effect);
+            return effect;
+        }
+
+        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
+        {
+            foreach (var effect in settings)
+                if (effect is T match) { outSetting = match; return true; }
+            outSetting = null;
+            return false;
+        }
+    }
+
+    public sealed class PostProcessVolume : MonoBehaviour
+    {
+        public PostProcessProfile sharedProfile;
+        public bool isGlobal;
+        public float weight = 1f;
+        public float priority;
+    }
+
+    public sealed class PostProcessLayer : MonoBehaviour
+    {
+        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+
+        public Transform volumeTrigger;
+        public LayerMask volumeLayer;
+        public Antialiasing antialiasingMode;
+        private PostProcessResources m_Resources;
+        // Rendering is not rebuilt; the flag only records that temporal history must start over.
+        private bool m_ResetHistory = true;
+
+        public void Init(PostProcessResources resources) { if (resources != null) m_Resources = resources; }
+        public void ResetHistory() => m_ResetHistory = true;
+    }
+}

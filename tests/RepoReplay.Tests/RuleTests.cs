@@ -1,0 +1,140 @@
+using RepoReplay;
+using UnityEngine;
+using Xunit;
+
+namespace RepoReplay.Tests;
+
+public class ShortcutRuleTests
+{
+    [Fact]
+    public void TryParseReadsBackWhatToStringStores()
+    {
+        Assert.True(ReplayShortcut.TryParse("ctrl+Shift+F9", out var shortcut));
+        Assert.Equal(KeyCode.F9, shortcut.Key);
+        Assert.Equal(ReplayModifiers.Control | ReplayModifiers.Shift, shortcut.Modifiers);
+        Assert.True(ReplayShortcut.TryParse(shortcut.ToString(), out var again));
+        Assert.Equal(shortcut.ToString(), again.ToString());
+        Assert.True(ReplayShortcut.TryParse("Shift+LeftShift", out var modifierKey));
+        Assert.Equal(ReplayModifiers.None, modifierKey.Modifiers);
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("Escape")]
+    [InlineData("None")]
+    [InlineData("Ctrl+Ctrl+F1")]
+    [InlineData("Meta+F1")]
+    [InlineData("99999")]
+    public void TryParseRefuses(string text) => Assert.False(ReplayShortcut.TryParse(text, out _));
+}
+
+public class ReplayFileRuleTests
+{
+    static EntityDefinition Entity(int id) => new EntityDefinition
+    {
+        Id = id, Kind = EntityKind.Enemy, Name = "Enemy",
+        Nodes = { new NodeDefinition { Path = "" }, new NodeDefinition { Path = "0" } },
+    };
+
+    static ReplayFrame Frame(float time, float x) => new ReplayFrame
+    {
+        Time = time,
+        States = { new EntityState { Id = 7, Active = true, Nodes = { new NodeState { Position = new Vec3(x, 1, 2) }, new NodeState() } } },
+    };
+
+    [Fact]
+    public void WriterOutputReadsBack()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "replay_a.repo_rep");
+        var header = new ReplayHeader { SceneName = "Level", TickRate = 20, Rooms = { new RoomRecord { Name = "Room" } } };
+        using (var writer = new ReplayWriter(path, header))
+        {
+            writer.AddEntity(Entity(7));
+            writer.WriteFrame(Frame(0f, 0f));
+            writer.WriteFrame(Frame(0.5f, 3f));
+            Assert.Throws<InvalidDataException>(() => writer.AddEntity(Entity(7)));
+            writer.Complete();
+        }
+        Assert.False(File.Exists(path + ".partial"));
+        using var recording = ReplayFile.Read(path);
+        Assert.Equal("Level", recording.Header.SceneName);
+        Assert.Single(recording.Header.Rooms);
+        Assert.Equal(EntityKind.Enemy, recording.Entities[7].Kind);
+        Assert.Equal(2, recording.Entities[7].Nodes.Count);
+        Assert.Equal(2, recording.Frames.Count);
+        Assert.Equal(0.5f, recording.Duration);
+        Assert.Equal(3f, recording.Frames[1].States[0].Nodes[0].Position.X);
+    }
+
+    [Fact]
+    public void WriterRefusesBadInput()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "replay_b.repo_rep");
+        using var writer = new ReplayWriter(path, new ReplayHeader());
+        Assert.Throws<InvalidDataException>(() => writer.Complete());
+        Assert.Throws<InvalidDataException>(() => writer.AddEntity(new EntityDefinition { Id = 3, Kind = (EntityKind)5, Nodes = { new NodeDefinition() } }));
+        writer.AddEntity(Entity(7));
+        writer.WriteFrame(Frame(1f, 0f));
+        Assert.Throws<InvalidDataException>(() => writer.WriteFrame(Frame(0.5f, 0f)));
+    }
+}
+
+public class LibraryRuleTests
+{
+    readonly string root = Directory.CreateTempSubdirectory().FullName;
+
+    string Recording(string name, params string[] sidecars)
+    {
+        string path = Path.Combine(root, name);
+        File.WriteAllText(path, "rep");
+        foreach (string suffix in sidecars) File.WriteAllText(path + suffix, suffix);
+        return path;
+    }
+
+    [Fact]
+    public void TrashRestoreAndEmptyMoveTheWholeBundle()
+    {
+        string path = Recording("replay_1.repo_rep", ".targets", ".v001.wav", ".s0001.wav");
+        File.WriteAllText(Path.Combine(root, "replay_1.repo_rep.v01.wav"), "not a sidecar");
+        var bundle = ReplayLibrary.Inspect(root, path);
+        Assert.Equal(4, bundle.FileCount);
+        var entry = ReplayLibrary.MoveToTrash(root, bundle);
+        Assert.False(File.Exists(path));
+        Assert.True(File.Exists(Path.Combine(entry.DirectoryPath, "bundle.info")));
+        Assert.Single(ReplayLibrary.Trash(root));
+
+        File.WriteAllText(path + ".targets", "clash");
+        var clash = Assert.Throws<IOException>(() => ReplayLibrary.Restore(root, entry));
+        Assert.StartsWith("Restore would overwrite an existing recording file: ", clash.Message);
+        File.Delete(path + ".targets");
+        ReplayLibrary.Restore(root, entry);
+        Assert.True(File.Exists(path + ".s0001.wav"));
+        Assert.Empty(ReplayLibrary.Trash(root));
+
+        var again = ReplayLibrary.MoveToTrash(root, ReplayLibrary.Inspect(root, path));
+        var reviewed = ReplayLibrary.Trash(root);
+        ReplayLibrary.EmptyTrash(root, reviewed);
+        Assert.False(Directory.Exists(again.DirectoryPath));
+    }
+
+    [Fact]
+    public void ChecksRefuseChangedUnfinishedAndLooseFiles()
+    {
+        string path = Recording("replay_2.repo_rep", ".targets");
+        var bundle = ReplayLibrary.Inspect(root, path);
+        File.AppendAllText(path + ".targets", "more");
+        Assert.Equal("Recording files changed. Review the deletion again.",
+            Assert.Throws<IOException>(() => ReplayLibrary.MoveToTrash(root, bundle)).Message);
+
+        File.WriteAllText(path + ".effects.partial", "");
+        Assert.Equal("Recording still has unfinished sidecars; wait for it to finish.",
+            Assert.Throws<IOException>(() => ReplayLibrary.Inspect(root, path)).Message);
+        File.Delete(path + ".effects.partial");
+
+        ReplayLibrary.MoveToTrash(root, ReplayLibrary.Inspect(root, path));
+        File.WriteAllText(Path.Combine(root, ".ReplayTrash", "loose.txt"), "x");
+        Assert.Equal("Unexpected files in replay trash; inspect the folder before emptying it.",
+            Assert.Throws<IOException>(() => ReplayLibrary.Trash(root)).Message);
+        Assert.Throws<IOException>(() => ReplayLibrary.Inspect(root, Path.Combine(Path.GetTempPath(), "x.repo_rep")));
+    }
+}
