@@ -165,7 +165,7 @@ internal static class IntegrationSelfTest
         Require(!owner.Recorder.IsRecording && GameIntegration.IsMainMenu(), "Main menu did not settle after returning.");
 
         Stage(owner, context, "loading recorded mission in isolated replay scene");
-        owner.LoadReplay(context.ReplayFile);
+        owner.Player.Load(context.ReplayFile);
         Require(owner.Player.IsActive && owner.Player.Camera != null, "Actual recorded replay failed to open.");
         var replayScene = SceneManager.GetActiveScene();
         Require(replayScene.name.StartsWith("RepoReplay_", StringComparison.Ordinal),

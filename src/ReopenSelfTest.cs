@@ -45,7 +45,7 @@ internal static class ReopenSelfTest
             }
 
             VisualFactory.Clear();
-            owner.LoadReplay(target);
+            owner.Player.Load(target);
             owner.Player.Seek(owner.Player.Duration * 0.5f);
             Require(!owner.Player.IsLegacy && owner.Player.VisualMissingAssets == 0,
                 "Persisted visuals need a session cache or have missing assets");

@@ -230,7 +230,7 @@ namespace RepoReplay
             try
             {
                 Require(source==null,"Synthetic source was not destroyed after its frame");
-                owner.LoadReplay(file);
+                owner.Player.Load(file);
                 // 0.525 lies between the frames at 0.5 and 0.55. The expected values follow the
                 // written curves: x = 0.525, yaw 45*0.525 = 23.625, scale 1 + 0.525/2 = 1.2625.
                 owner.Player.Seek(.525f);

@@ -678,7 +678,7 @@ internal sealed class ReplayEffects : IDisposable
                     }
                     long length = raw.Length; raw.Position = 12; using (BinaryWriter header = new BinaryWriter(raw, Encoding.UTF8, true)) header.Write(length); raw.Flush(true);
                 }
-                if (count > 0) File.Move(temporary, file);
+                if (count > 0) File.Move(temporary, file); else File.Delete(temporary);
             }
             catch (Exception ex) { Error = ex.ToString(); }
             finally { Completed = true; }

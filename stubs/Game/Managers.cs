@@ -141,5 +141,6 @@ public static class SemiFunc
     public static bool UIMouseHover() => MenuManager.instance != null && MenuManager.instance.HoveredButton() != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool InputUIClick() => Input.GetMouseButtonDown(0) || Input.GetKeyDown(KeyCode.Return);
+    public static bool InputUIClick()
+        => InputManager.instance != null && (InputManager.instance.IsUIClickFromMouseThisFrame() || InputManager.instance.IsUIClickFromKeyboardThisFrame());
 }

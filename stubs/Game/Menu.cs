@@ -48,10 +48,10 @@ public class MenuManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        var hovered = HoveredButton();
+        var hovered = SemiFunc.UIMouseHover() ? HoveredButton() : null;
         if (hovered) hovered.RegisterHover();
         foreach (var button in buttons) if (button) button.HoverLogic();
-        if (hovered && InputManager.instance && InputManager.instance.IsUIClickFromMouseThisFrame()) hovered.OnPointerClick();
+        if (hovered && SemiFunc.InputUIClick()) hovered.OnPointerClick();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -66,9 +66,11 @@ public class MenuManager : MonoBehaviour
         var text = "game menu:";
         foreach (var b in buttons)
             if (b) text += " [" + b.buttonText + " hovered=" + b.hovering + " clicks=" + b.clicks + "]";
-        if (cursor)
-            foreach (var r in cursor.GetComponentsInChildren<Renderer>(true)) text += " cursor-renderer=" + (r.enabled ? "shown" : "hidden");
-        return text + " cursor.visible=" + Cursor.visible + " lock=" + Cursor.lockState;
+        if (!cursor) return text;
+        foreach (var r in cursor.GetComponentsInChildren<Renderer>(true)) text += " cursor-renderer=" + (r.enabled ? "shown" : "hidden");
+        foreach (var c in cursor.GetComponentsInChildren<Canvas>(true)) text += " cursor-canvas=" + (c.enabled ? "shown" : "hidden");
+        var at = cursor.transform.localPosition;
+        return text + " menu-cursor-at=(" + at.x + "," + at.y + ")";
     }
 }
 

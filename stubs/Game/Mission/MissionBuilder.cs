@@ -12,7 +12,7 @@ internal static class MissionBuilder
 
     internal static void Build()
     {
-        blank = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "Level Albedo" };
+        blank = new Texture2D(512, 512, TextureFormat.RGBA32, false) { name = "Level Albedo" };
         sounds = MissionWav.LoadClip(GameSettings.Sounds);
         if (!SessionManager.instance) new GameObject("Session Manager").AddComponent<SessionManager>().micDeviceCurrent = "";
         var lights = new GameObject("Light Manager").AddComponent<LightManager>();

@@ -60,7 +60,7 @@ public class PlayerAvatarVisuals : MonoBehaviour
     public Transform attachPointJawTop;
 }
 
-// Opens the jaw in proportion to the loudness the player's voice chat reports.
+// Opens the jaw (a negative pitch) in proportion to the loudness the player's voice chat reports.
 public class PlayerAvatarTalkAnimation : MonoBehaviour
 {
     public GameObject objectToRotate;
@@ -73,7 +73,7 @@ public class PlayerAvatarTalkAnimation : MonoBehaviour
         if (!objectToRotate) return;
         float target = playerVoiceChat ? Mathf.Clamp01(playerVoiceChat.clipLoudness * 4f) * rotationMaxAngle : 0f;
         current = Mathf.Lerp(current, target, Mathf.Clamp01(Time.deltaTime * 20f));
-        objectToRotate.transform.localRotation = Quaternion.Euler(current, 0f, 0f);
+        objectToRotate.transform.localRotation = Quaternion.Euler(-current, 0f, 0f);
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game, written for this project: voice chat (PlayerVoiceChat, SessionManager, Photon Speaker) and a WAV reader.
+// Stand-in for the game, written for this project: voice chat (PlayerVoiceChat, SessionManager, Photon Speaker) and reading the WAV files its settings name.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -116,48 +116,19 @@ public class MissionVoiceFeed : MonoBehaviour
 
 internal static class MissionWav
 {
-    // Reads a RIFF/WAVE file (PCM 8/16/24/32-bit or 32-bit float) into interleaved floats.
+    // Reads the WAV a setting names with the engine's reader (interleaved floats); false when none is set or it cannot be used.
     internal static bool TryRead(string path, out float[] data, out int channels, out int rate)
     {
-        data = null; channels = 0; rate = 0;
-        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
-        byte[] file = File.ReadAllBytes(path);
-        if (file.Length < 12 || BitConverter.ToUInt32(file, 0) != 0x46464952 || BitConverter.ToUInt32(file, 8) != 0x45564157) return false;
-        int format = 0, bits = 0;
-        for (int at = 12; at + 8 <= file.Length;)
-        {
-            string id = System.Text.Encoding.ASCII.GetString(file, at, 4);
-            int size = BitConverter.ToInt32(file, at + 4), body = at + 8;
-            if (size < 0 || body + size > file.Length) size = file.Length - body;
-            if (id == "fmt " && size >= 16)
-            {
-                format = BitConverter.ToUInt16(file, body); channels = BitConverter.ToUInt16(file, body + 2);
-                rate = BitConverter.ToInt32(file, body + 4); bits = BitConverter.ToUInt16(file, body + 14);
-                if (format == 0xFFFE && size >= 26) format = BitConverter.ToUInt16(file, body + 24);
-            }
-            else if (id == "data" && channels > 0 && bits > 0)
-            {
-                int width = bits / 8, count = size / width;
-                data = new float[count - count % channels];
-                for (int i = 0; i < data.Length; i++)
-                {
-                    int p = body + i * width;
-                    data[i] = format == 3 && bits == 32 ? BitConverter.ToSingle(file, p)
-                        : bits == 8 ? (file[p] - 128) / 128f
-                        : bits == 16 ? BitConverter.ToInt16(file, p) / 32768f
-                        : bits == 24 ? ((file[p] | file[p + 1] << 8 | (sbyte)file[p + 2] << 16) / 8388608f)
-                        : BitConverter.ToInt32(file, p) / 2147483648f;
-                }
-                return rate >= 8000 && rate <= 192000 && channels <= 8 && (format == 1 || format == 3);
-            }
-            at = body + size + (size & 1);
-        }
-        return false;
+        data = null; channels = rate = 0;
+        if (string.IsNullOrEmpty(path)) return false;
+        try { data = UnityEngine.Audio.WavFile.Read(path, out channels, out rate); }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { Debug.LogError("Game could not read " + path + ": " + e.Message); return false; }
+        return data.Length >= channels && rate >= 8000 && rate <= 192000 && channels <= 8;
     }
 
     internal static AudioClip LoadClip(string path)
     {
-        if (!TryRead(path, out var data, out var channels, out var rate) || data.Length == 0) return null;
+        if (!TryRead(path, out var data, out var channels, out var rate)) return null;
         var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Length / channels, channels, rate, false);
         clip.SetData(data, 0);
         return clip;

@@ -1,7 +1,9 @@
-// Stand-in for the Unity engine, written for this project: WAV reading (microphone source) and streaming WAV writing (speakers).
+// Stand-in for the Unity engine, written for this project: WAV reading (microphone source, and the game's sound and voice files) and streaming WAV writing (speakers).
 using System;
 using System.IO;
 using System.Text;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("REPO")] // the game stand-in reads its WAV settings with WavFile
 
 namespace UnityEngine.Audio
 {
