@@ -77,5 +77,6 @@ internal static class Program
         run.levels.Add(Level.Create("Level - Mission"));
         run.levelCurrent = run.levelMainMenu;
         run.BuildLevel();
+        MissionBuilder.Font(); // the game's font asset is loaded with the menu
     }
 }

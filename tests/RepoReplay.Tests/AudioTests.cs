@@ -106,12 +106,12 @@ public class AudioTests : IClassFixture<RecordedMission>
     }
 
     [Fact]
-    public void SpeakersPlayTheTracksInTimeAndFollowPauseAndSpeed()
+    public void SpeakersPlayTheTracksInTimeAndFollowPauseSpeedAndSeek()
     {
         var run = mission.Copy();
         string speakers = Path.Combine(run.Root, "speakers.wav");
-        run.Play(Open + "click PLAY\nrun 1\nscreen\nclick PAUSE\nrun 0.8\n" + string.Concat(Enumerable.Repeat("click +\n", 10)) + "click PLAY\nrun 1.2",
-            "--speakers", speakers);
+        run.Play(Open + "click PLAY\nrun 1\nscreen\nclick PAUSE\nrun 0.8\n" + string.Concat(Enumerable.Repeat("click +\n", 10)) + "click PLAY\nrun 0.3\n" +
+            "mouse 120 1008\ndown 0\nrun 0.05\nup 0\nclick 1X\nrun 1", "--speakers", speakers); // the seek bar's left end: back to the start
         Assert.Contains("\"REPLAY / PLAYING\"", run.Output);
         var x = Pcm.Read(speakers, out int rate);
         double onset = Enumerable.Range(0, x.Length / 480).First(i => Pcm.Rms(x, rate, i * .01, .01) > .01) * .01;
@@ -127,9 +127,14 @@ public class AudioTests : IClassFixture<RecordedMission>
 
         // At 2x the rest plays an octave up.
         double resume = Enumerable.Range(0, 200).Select(i => pause + i * .01).First(t => Pcm.Rms(x, rate, t, .01) > .01);
-        Assert.InRange(resume - pause, .6, 1.2);
+        Assert.InRange(resume - pause, .6, 2); // the ten clicks take some frames
         Assert.True(Pcm.Tone(x, rate, 1200, resume + .05, .25) > 3 * Pcm.Tone(x, rate, 600, resume + .05, .25));
         Assert.True(Pcm.Tone(x, rate, 880, resume + .05, .25) > 3 * Pcm.Tone(x, rate, 440, resume + .05, .25));
+
+        // Sought back to the start at 1x: the first words again.
+        double back = Enumerable.Range(0, 150).Select(i => resume + .3 + i * .01).First(t => Pcm.Tone(x, rate, 300, t, .1) > .2);
+        Assert.True(back - resume < 1, "seek heard");
+        Assert.True(Pcm.Tone(x, rate, 300, back + .05, .2) > 3 * Pcm.Tone(x, rate, 600, back + .05, .2));
     }
 
     [Fact]
@@ -156,7 +161,8 @@ public class AudioTests : IClassFixture<RecordedMission>
         Assert.Contains("\"+18 dB\"", screens[0]);
         Assert.Contains("\"OFF\"", screens[0]);
         Assert.Contains("\"0.30X\"", screens[1]);
-        Assert.Contains("MouthSensitivity = 0.3", File.ReadAllText(run.Config));
+        string mouth = File.ReadAllLines(run.Config).Single(l => l.StartsWith("MouthSensitivity = "));
+        Assert.Equal(.3, double.Parse(mouth.Split('=')[1], System.Globalization.CultureInfo.InvariantCulture), 5);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ internal static class MissionBuilder
     static TMPro.TMP_FontAsset font;
 
     // The game's one font: a distance-field material over a blank atlas, made once and kept for every mission.
-    static TMPro.TMP_FontAsset Font()
+    internal static TMPro.TMP_FontAsset Font()
     {
         if (font) return font;
         var atlas = new Texture2D(256, 256, TextureFormat.RGBA32, false) { name = "Font Atlas SDF" };

@@ -62,8 +62,10 @@ namespace UnityEngine
         }
 
         // Rendering is not rebuilt: a solid-colour camera clears its target texture, nothing else is drawn.
+        static bool s_NoRasterizerLogged;
         public void Render()
         {
+            if (!s_NoRasterizerLogged) { s_NoRasterizerLogged = true; Debug.LogWarning("Camera.Render: the engine stand-in has no rasterizer; it clears the target to the background colour and draws no geometry or light."); }
             if (targetTexture == null || clearFlags != CameraClearFlags.SolidColor) return;
             Color32 c = backgroundColor;
             byte[] pixels = targetTexture.Gpu;

@@ -19,7 +19,8 @@ namespace TMPro
         bool dirty = true;
 
         public string text { get => content; set { content = value ?? ""; dirty = true; } }
-        public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; dirty = true; } }
+        // As in TMP, the font's material reaches the renderer as soon as the font is set.
+        public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; dirty = true; OnMeshBuilt(); } }
         public Color color { get => tint; set { tint = value; dirty = true; } }
         public float fontSize { get => size; set { size = value; dirty = true; } }
         public Mesh mesh => generated ??= new Mesh { name = "TextMeshPro Mesh" };
