@@ -53,7 +53,8 @@ static class Pcm
     }
 }
 
-// One mission recorded with a 440 Hz game sound, a microphone that says 300 Hz for 0.6 s and then 600 Hz, and a remote 200 Hz voice.
+// One mission recorded with a 440 Hz game sound, a microphone that says 300 Hz for 1.1 s and then 600 Hz, and a remote 200 Hz voice.
+// The game opens the microphone when the level is built; the recording starts about half a second later.
 public sealed class RecordedMission
 {
     public readonly GameRun Run = new();
@@ -63,11 +64,16 @@ public sealed class RecordedMission
     {
         Directory.CreateDirectory(Run.Root);
         string tone = Pcm.Write(Path.Combine(Run.Root, "tone.wav"), (440, 1, .5));
-        string mic = Pcm.Write(Path.Combine(Run.Root, "mic.wav"), (300, .6, .5), (600, 2.4, .5));
+        string mic = Pcm.Write(Path.Combine(Run.Root, "mic.wav"), (300, 1.1, .5), (600, 1.9, .5));
         string voice = Pcm.Write(Path.Combine(Run.Root, "voice.wav"), (200, 1, .5));
         Run.Play("mission\nrun 2.6\nmenu\nrun 0.5", "--sounds", tone, "--mic", mic, "--voice", voice);
         Replay = Run.Bundle("").Single();
+        var track = Pcm.Read(Replay + ".v000.wav", out int rate);
+        MicSwitch = Enumerable.Range(0, 200).Select(i => i * .01).FirstOrDefault(t => Pcm.Tone(track, rate, 600, t, .05) > Pcm.Tone(track, rate, 300, t, .05));
     }
+
+    // Where the microphone's 600 Hz begins in the recording.
+    public readonly double MicSwitch;
 
     // A new game folder holding this recording, so runs do not share settings.
     public GameRun Copy()
@@ -98,8 +104,10 @@ public class AudioTests : IClassFixture<RecordedMission>
 
         var mic = Pcm.Read(mission.Replay + ".v000.wav", out int micRate);
         Assert.InRange(mic.Length / (double)micRate, 1.5, 2.5);
-        Assert.True(Pcm.Tone(mic, micRate, 300, .1, .4) > .3 && Pcm.Tone(mic, micRate, 600, .1, .4) < .05, "the microphone's first words start the track");
-        Assert.True(Pcm.Tone(mic, micRate, 600, .8, .6) > .3);
+        double s = mission.MicSwitch;
+        Assert.InRange(s, .2, .9); // the track starts with what the microphone hears when recording starts
+        Assert.True(Pcm.Tone(mic, micRate, 300, .05, s - .1) > .3 && Pcm.Tone(mic, micRate, 600, .05, s - .1) < .05);
+        Assert.True(Pcm.Tone(mic, micRate, 600, s + .1, .6) > .3);
         var voice = Pcm.Read(mission.Replay + ".v001.wav", out int voiceRate);
         Assert.Equal(Pcm.Rate, voiceRate);
         Assert.True(Pcm.Tone(voice, voiceRate, 200, .2, 1) > .3);
@@ -117,9 +125,10 @@ public class AudioTests : IClassFixture<RecordedMission>
         double onset = Enumerable.Range(0, x.Length / 480).First(i => Pcm.Rms(x, rate, i * .01, .01) > .01) * .01;
         Assert.InRange(onset, 2, 4); // nothing before PLAY
 
-        // The recording's first 0.6 s (300 Hz) come first, then 600 Hz, with the game's 440 Hz throughout.
-        Assert.True(Pcm.Tone(x, rate, 300, onset + .1, .3) > 3 * Pcm.Tone(x, rate, 600, onset + .1, .3));
-        Assert.True(Pcm.Tone(x, rate, 600, onset + .8, .15) > 3 * Pcm.Tone(x, rate, 300, onset + .8, .15));
+        // The microphone's 300 Hz first, 600 Hz from where the track has it, with the game's 440 Hz throughout.
+        double s = mission.MicSwitch;
+        Assert.True(Pcm.Tone(x, rate, 300, onset + .05, s - .15) > 3 * Pcm.Tone(x, rate, 600, onset + .05, s - .15));
+        Assert.True(Pcm.Tone(x, rate, 600, onset + s + .1, .15) > 3 * Pcm.Tone(x, rate, 300, onset + s + .1, .15));
         Assert.True(Pcm.Tone(x, rate, 440, onset + .1, .8) > .01);
         double pause = Enumerable.Range(0, 300).Select(i => onset + .5 + i * .01).First(t => Pcm.Rms(x, rate, t, .05) < .002);
         Assert.InRange(pause - onset, .8, 1.3);
@@ -144,25 +153,33 @@ public class AudioTests : IClassFixture<RecordedMission>
         string speakers = Path.Combine(run.Root, "speakers.wav");
         // GAME SOUND dragged to 0, OTHERS BOOST to the middle (18 dB), MY MOUTH dragged to 0.
         run.Play(Open + "click AUDIO\nrun 0.1\nmouse 300 858\ndown 0\nrun 0.05\nmouse 100 858\nrun 0.05\nup 0\n" +
-            "mouse 403 954\ndown 0\nrun 0.05\nup 0\nmouse 300 986\ndown 0\nrun 0.05\nmouse 100 986\nrun 0.05\nup 0\nrun 0.1\nscreen\nclick PLAY\nrun 1.5",
+            "mouse 403 954\ndown 0\nrun 0.05\nup 0\nmouse 300 986\ndown 0\nrun 0.05\nmouse 100 986\nrun 0.05\nup 0\nrun 0.1\nscreen\nclick PLAY\nrun 1.5\nobjects Jaw",
             "--speakers", speakers);
         Assert.Contains("\"3D VOICES / GAME SOUND AS HEARD DURING RECORDING.\"", run.Output);
         Assert.Contains("\"0%\"", run.Output);
-        string config = File.ReadAllText(run.Config);
-        Assert.Contains("RemoteVoiceBoostDb = 18", config);
-        Assert.Contains("MouthSensitivity = 0", config);
+        Assert.Contains("RemoteVoiceBoostDb = 18", File.ReadAllLines(run.Config));
+        Assert.Contains("MouthSensitivity = 0", File.ReadAllLines(run.Config));
+        Assert.Equal(0, LocalJawPitch(run.Output));
         var x = Pcm.Read(speakers, out int rate);
         double onset = Enumerable.Range(0, x.Length / 480).First(i => Pcm.Rms(x, rate, i * .01, .01) > .01) * .01;
         Assert.True(Pcm.Tone(x, rate, 300, onset + .1, .4) > .05);
         Assert.True(Pcm.Tone(x, rate, 440, onset + .1, .4) < .002, "game sound muted");
 
-        run.Play(Open + "click AUDIO\nrun 0.1\nscreen\nclick DEFAULT\nrun 0.1\nscreen");
+        run.Play(Open + "click AUDIO\nrun 0.1\nscreen\nclick DEFAULT\nrun 0.1\nscreen\nclick PLAY\nrun 0.3\nobjects Jaw");
         string[] screens = run.Output.Split("> click DEFAULT");
         Assert.Contains("\"+18 dB\"", screens[0]);
         Assert.Contains("\"OFF\"", screens[0]);
         Assert.Contains("\"0.30X\"", screens[1]);
         string mouth = File.ReadAllLines(run.Config).Single(l => l.StartsWith("MouthSensitivity = "));
         Assert.Equal(.3, double.Parse(mouth.Split('=')[1], System.Globalization.CultureInfo.InvariantCulture), 5);
+        Assert.InRange(LocalJawPitch(run.Output), 300, 359); // opened by the microphone's voice
+    }
+
+    // Pitch of the local player's ghost jaw (the player who starts at the origin) in the last "objects Jaw" listing.
+    static double LocalJawPitch(string output)
+    {
+        var jaw = output.Split('\n').Last(l => l.StartsWith("  object \"Jaw\" pos=(") && Math.Abs(double.Parse(l.Split('(', ',')[1], System.Globalization.CultureInfo.InvariantCulture)) < 6);
+        return double.Parse(jaw.Split("euler=(")[1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
     }
 
     [Fact]

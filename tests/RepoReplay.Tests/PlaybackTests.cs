@@ -79,5 +79,18 @@ public class PlaybackTests
         Assert.Equal(lists[1].Split("> ")[0], lists[2].Split("> ")[0]);
     }
 
+    [Fact]
+    public void ReplayWithoutVisualArchiveOpensAsLegacyFromThePrefabs()
+    {
+        var record = new GameRun().Play("mission\nrun 1.5\nmenu\nrun 1.5");
+        File.Delete(Assert.Single(record.Bundle(".repo_visuals")));
+        var run = new GameRun(record.Root).Play("press F8\nrun 0.3\nclick OPEN\nrun 2\nscreen\nobjects Floor");
+        Assert.Contains("\"REPLAY / LEGACY\"", run.Output);
+        var ready = Regex.Match(run.Log, "entities=(\\d+) rooms=(\\d+) missing=(\\d+) exactVisualArchive=False");
+        Assert.True(ready.Success, "legacy playback ready line");
+        Assert.True(int.Parse(ready.Groups[3].Value) < int.Parse(ready.Groups[1].Value) + int.Parse(ready.Groups[2].Value), ready.Value);
+        Assert.Matches("object \"Floor\" .*MeshRenderer\\(Replay owned Module - Hallway\\)", run.Output);
+    }
+
     static string ReplayUIFormat(float t) => ((int)t / 60).ToString("00") + ":" + ((int)t % 60).ToString("00") + "." + (int)(t * 10) % 10;
 }

@@ -62,6 +62,32 @@ internal static class MissionBuilder
         director.vase = vase.gameObject; director.cart = cart.transform; director.extraction = extraction; director.text = text;
     }
 
+    // The game's prefab assets, loaded at start: the mission level's module prefabs (its PrefabRefs) and the pooled player, enemy,
+    // door, valuable and item prefabs (RunManager.singleplayerPool), each built as the mission builds its instances.
+    internal static void Prefabs(RunManager run, Level level)
+    {
+        blank = new Texture2D(512, 512, TextureFormat.RGBA32, false) { name = "Level Albedo" };
+        foreach (var (name, color, backLamp) in new[] { ("Module - Hallway", new Color(0.55f, 0.5f, 0.45f), false), ("Module - Kitchen", new Color(0.4f, 0.5f, 0.55f), true) })
+        {
+            level.ModulePrefabs.Add(new PrefabRef { PrefabName = name, ResourcePath = "Level/Mission/" + name });
+            Asset("Level/Mission/" + name, Room(name, Vector3.zero, color, null, backLamp).gameObject);
+        }
+        run.singleplayerPool["Player"] = Asset("Player", Player("Player", "Player", true, 0, Vector3.zero).transform.parent.gameObject);
+        run.singleplayerPool["Enemies/Enemy - Duck"] = Asset("Enemies/Enemy - Duck", Enemy(Vector3.zero));
+        run.singleplayerPool["Items/Door"] = Asset("Items/Door", Prop<PhysGrabHinge>("Door", null, Vector3.zero, new Vector3(0.1f, 2.2f, 1.2f), new Color(0.5f, 0.3f, 0.2f)).gameObject);
+        var vase = Prop<ValuableObject>("Valuable Vase", null, Vector3.zero, new Vector3(0.4f, 0.8f, 0.4f), new Color(0.2f, 0.4f, 0.8f));
+        vase.gameObject.AddComponent<PhysGrabObject>().rb = vase.GetComponent<Rigidbody>();
+        run.singleplayerPool["Valuables/Valuable Vase"] = Asset("Valuables/Valuable Vase", vase.gameObject);
+        run.singleplayerPool["Items/Cart"] = Asset("Items/Cart", Prop<PhysGrabObject>("Cart", null, Vector3.zero, new Vector3(1.2f, 0.8f, 0.8f), new Color(0.6f, 0.6f, 0.6f)).gameObject);
+    }
+
+    static GameObject Asset(string path, GameObject prefab)
+    {
+        prefab.name = prefab.name.Replace(" (Clone)", "");
+        Resources.Register(path, prefab);
+        return prefab;
+    }
+
     static TMPro.TMP_FontAsset font;
 
     // The game's one font: a distance-field material over a blank atlas, made once and kept for every mission.
@@ -101,9 +127,6 @@ internal static class MissionBuilder
 
     static Module Room(string name, Vector3 position, Color color, LightManager lights, bool backLamp)
     {
-        var level = RunManager.instance ? RunManager.instance.levelCurrent : null;
-        if (level != null && !level.ModulePrefabs.Exists(p => p.PrefabName == name))
-            level.ModulePrefabs.Add(new PrefabRef { PrefabName = name, ResourcePath = "Level/Mission/" + name });
         var room = new GameObject(name + " (Clone)").AddComponent<Module>();
         room.transform.position = position;
         var material = Mat(name, color);
@@ -130,7 +153,7 @@ internal static class MissionBuilder
         bulbRenderer.sharedMaterial = bulbMaterial;
         var emission = bulb.AddComponent<PropLightEmission>();
         emission.meshRenderer = bulbRenderer; emission.material = bulbMaterial; emission.originalEmission = bulbMaterial.GetColor("_EmissionColor");
-        lights.propEmissions.Add(emission);
+        if (lights) lights.propEmissions.Add(emission);
         var volume = new GameObject("Room Volume");
         volume.transform.SetParent(room.transform, false);
         volume.transform.localPosition = new Vector3(0f, 1.5f, 0f);
@@ -154,7 +177,7 @@ internal static class MissionBuilder
     {
         var prop = light.gameObject.AddComponent<PropLight>();
         prop.lightComponent = light; prop.originalIntensity = light.intensity;
-        lights.propLights.Add(prop);
+        if (lights) lights.propLights.Add(prop);
     }
 
     static Material Mat(string name, Color color)
@@ -201,7 +224,7 @@ internal static class MissionBuilder
         return source;
     }
 
-    internal static void Enemy(Vector3 position)
+    internal static GameObject Enemy(Vector3 position)
     {
         var parent = new GameObject("Enemy - Duck (Clone)").AddComponent<EnemyParent>();
         parent.transform.position = position;
@@ -220,6 +243,7 @@ internal static class MissionBuilder
         var voice = controller.AddComponent<AudioSource>();
         voice.spatialBlend = 1f; voice.minDistance = 1f; voice.maxDistance = 25f;
         patrol.quack = voice; patrol.clip = sounds;
+        return parent.gameObject;
     }
 
     static PlayerAvatar Player(string name, string playerName, bool isLocal, int viewId, Vector3 position)

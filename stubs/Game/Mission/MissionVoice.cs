@@ -1,4 +1,4 @@
-// Stand-in for the game, written for this project: voice chat (PlayerVoiceChat, SessionManager, Photon Speaker) and reading the WAV files its settings name.
+// Stand-in for the game, written for this project: voice chat (PlayerVoiceChat with its microphone, SessionManager, Photon Speaker) and reading the WAV files its settings name.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -34,17 +34,20 @@ public class PlayerVoiceChat : MonoBehaviour
             instance = this;
             localVoicePlaybackProcessor = new LocalVoicePlaybackProcessor { samplingRate = 48000, channels = 1, captureEnabled = true, audioSource = audioSource };
             if (SessionManager.instance) currentDeviceName = SessionManager.instance.micDeviceCurrent;
+            microphoneSource = MissionMicrophone.Open(currentDeviceName, audioSource);
         }
     }
 
     // The local player's loudness follows processed microphone frames; a remote player's is set as its frames arrive.
     void Update()
     {
+        (microphoneSource as MissionMicrophone)?.Read(localVoicePlaybackProcessor);
         if (localVoicePlaybackProcessor != null) clipLoudness = localVoicePlaybackProcessor.loudness;
     }
 
     void OnDestroy()
     {
+        (microphoneSource as MissionMicrophone)?.Close();
         if (localVoicePlaybackProcessor != null) localVoicePlaybackProcessor.disposed = true;
         if (instance == this) instance = null;
     }
@@ -78,6 +81,42 @@ public class PlayerVoiceChat : MonoBehaviour
         }
 
         void Count(int samples, float peak) { framesProcessed += samples / Math.Max(1, channels); loudness = peak; }
+    }
+}
+
+// The game's capture of the local voice: the microphone in a looping 1 s ring at 48 kHz, processed in 20 ms frames while the player is in a level.
+public class MissionMicrophone
+{
+    public AudioClip mic;
+    public string device, Error;
+    public AudioSource audioSource;
+    readonly float[] frame = new float[960];
+    int read;
+
+    internal static MissionMicrophone Open(string name, AudioSource output)
+    {
+        var devices = Microphone.devices;
+        var source = new MissionMicrophone { audioSource = output, device = Array.IndexOf(devices, name) >= 0 ? name : devices.Length > 0 ? devices[0] : null };
+        if (source.device != null) source.mic = Microphone.Start(source.device, true, 1, 48000);
+        if (!source.mic) source.Error = "No microphone";
+        return source;
+    }
+
+    internal void Read(PlayerVoiceChat.LocalVoicePlaybackProcessor processor)
+    {
+        if (!mic || processor == null || !Microphone.IsRecording(device)) return;
+        int length = mic.samples, written = Microphone.GetPosition(device);
+        for (; (written - read + length) % length >= frame.Length; read = (read + frame.Length) % length)
+        {
+            mic.GetData(frame, read);
+            processor.ProcessedFrame(frame, true);
+        }
+    }
+
+    internal void Close()
+    {
+        if (mic && Microphone.IsRecording(device)) Microphone.End(device);
+        mic = null;
     }
 }
 

@@ -1,0 +1,97 @@
+using Xunit;
+
+namespace RepoReplay.Tests;
+
+// Two game sessions in a folder that satisfies the isolated guards: the first runs every self-test flag but the
+// microphone and reopen ones (one after another, as the plug-in does), the second reopens the integration test's replay.
+public sealed class SelfTestRuns : IDisposable
+{
+    public static readonly string[] FirstFlags = { "--repo-replay-isolated", "--repo-replay-workertest", "--repo-replay-lightingtest",
+        "--repo-replay-controlstest", "--repo-replay-inputtest", "--repo-replay-effectstest", "--repo-replay-spatialtest",
+        "--repo-replay-visualtest", "--repo-replay-audiotest", "--repo-replay-integrationtest", "--repo-replay-selftest" };
+    public readonly string Folder = "/work/test-runtime-selftest-" + Guid.NewGuid().ToString("N");
+    public readonly string FirstLog, SecondLog;
+    // Report texts by file name after each session (the microphone run rewrites the spatial report).
+    public readonly Dictionary<string, string> First, Second;
+
+    public SelfTestRuns()
+    {
+        // The game folder lies under /work/test-runtime-…, the persistent-data folder's path holds test-userdata-0.2.
+        var run = new GameRun(Directory.CreateDirectory(Path.Combine(Folder, "test-userdata-0.2")).FullName);
+        string sounds = Pcm.Write(Path.Combine(run.Root, "sounds.wav"), (330, 2, .3));
+        string mic = Pcm.Write(Path.Combine(run.Root, "mic.wav"), (220, 2, .3));
+        run.Play("run 58", FirstFlags.Prepend(sounds).Prepend("--sounds").ToArray());
+        FirstLog = run.Log; First = Reports(run);
+        run.Play("run 16", "--mic", mic, "--repo-replay-isolated", "--repo-replay-mictest", "--repo-replay-reopentest");
+        SecondLog = run.Log; Second = Reports(run);
+    }
+
+    static Dictionary<string, string> Reports(GameRun run) =>
+        Directory.GetFiles(Path.Combine(run.Game, "BepInEx", "plugins"), "*selftest.txt", SearchOption.AllDirectories)
+            .ToDictionary(Path.GetFileName, File.ReadAllText);
+
+    public void Dispose() => Directory.Delete(Folder, true);
+}
+
+[Collection("game")]
+public class SelfTestTests : IClassFixture<SelfTestRuns>
+{
+    readonly SelfTestRuns runs;
+    public SelfTestTests(SelfTestRuns runs) { this.runs = runs; }
+
+    [Theory]
+    [InlineData("workertest", "worker-selftest.txt", "PASS: worker CreateNew/gzip/Flush(true)/Move round-trips", "NATIVE WORKER SELFTEST PASS report=")]
+    [InlineData("controlstest", "controls-selftest.txt", "PASS: config persistence; duplicate rejection", "CONTROLS SELFTEST PASS ")]
+    [InlineData("inputtest", "inputgate-selftest.txt", "PASS: real native menu/click suppression", "INPUT GATE SELFTEST PASS ")]
+    [InlineData("effectstest", "effects-selftest.txt", "PASS: native LineRenderer recording/interpolation", "EFFECTS SELFTEST PASS ")]
+    [InlineData("visualtest", "visual-selftest.txt", "PASS: same-name IDs remain distinct", "VISUAL SELFTEST PASS ")]
+    [InlineData("audiotest", "audio-selftest.txt", "PASS: actual Unity listener-mix capture", "AUDIO SELFTEST PASS ")]
+    [InlineData("integrationtest", "integration-selftest.txt", "PASS: native offline mission generation, 12s real recording", "INTEGRATION SELFTEST PASS report=")]
+    [InlineData("selftest", "runtime-selftest.txt", "PASS: synthetic runtime smoke test under the actual game runtime.", "RUNTIME SELFTEST PASS ")]
+    [InlineData("spatialtest", "spatial-audio-selftest.txt", "physical input requested=False", "SPATIAL AUDIO SELFTEST PASS ")]
+    public void FlagWritesItsPassReport(string flag, string report, string pass, string logLine)
+    {
+        Assert.Contains("--repo-replay-" + flag, SelfTestRuns.FirstFlags);
+        Assert.Contains(pass, runs.First[report]);
+        Assert.False(runs.First[report].Contains("FAIL"), runs.First[report]);
+        Assert.Contains(logLine, runs.FirstLog);
+    }
+
+    [Fact]
+    public void MicrophoneAndReopenRunInTheNextSessionOnTheIntegrationReplay()
+    {
+        string spatial = runs.Second["spatial-audio-selftest.txt"], reopen = runs.Second["reopen-selftest.txt"];
+        Assert.Contains("PhysicalInput: independent microphone frames=", spatial);
+        Assert.Contains("PASS: native post-volume/pan/distance source capture", spatial);
+        Assert.Contains("PASS: real level reopened after full process restart", reopen);
+        string replay = runs.First["integration-selftest.txt"].Split('\n').Single(l => l.StartsWith("Replay=")).Trim();
+        Assert.Contains(replay + "\n", reopen);
+        Assert.Contains("SPATIAL AUDIO SELFTEST PASS ", runs.SecondLog);
+        Assert.Contains("REOPEN SELFTEST PASS ", runs.SecondLog);
+        Assert.Contains("REPO Replay transform sampler PASS", runs.FirstLog + runs.SecondLog);
+    }
+
+    // The lighting test gets through its guards, archive round trip and camera lamps, then fails on the first brightness
+    // comparison: the engine stand-in clears render targets but draws nothing, and says so in the log.
+    [Fact]
+    public void LightingTestReportsHowFarItGotWithoutARenderer()
+    {
+        string report = runs.First["lighting-selftest.txt"];
+        Assert.Contains("Fixture source renderers=2 meshes=1", report);
+        Assert.Contains("MIDTONE maximum delta=", report);
+        Assert.Contains("FAR ROOM negativeControl=0 attachedNativeLamps=0", report);
+        Assert.Contains("FAIL: System.InvalidOperationException: Camera-local lamps do not light the far-room surface.", report);
+        Assert.DoesNotContain("POSTPROCESS", report);
+        Assert.Contains("Camera.Render: the engine stand-in has no rasterizer", runs.FirstLog);
+        Assert.Contains("LIGHTING SELFTEST FAIL report=", runs.FirstLog);
+    }
+
+    [Fact]
+    public void IsolatedFlagWithTheNormalDataFolderRunsNoTest()
+    {
+        var run = new GameRun().Play("run 1", "--repo-replay-isolated", "--repo-replay-selftest", "--repo-replay-controlstest");
+        Assert.Contains("Refusing isolated tests without the isolated persistent-data path.", run.Log);
+        Assert.DoesNotContain("SELFTEST", run.Log);
+        Assert.Empty(Directory.GetFiles(Path.Combine(run.Game, "BepInEx", "plugins"), "*selftest*", SearchOption.AllDirectories));
+    }
+}
