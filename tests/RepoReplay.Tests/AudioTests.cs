@@ -125,11 +125,12 @@ public class AudioTests : IClassFixture<RecordedMission>
         double onset = Enumerable.Range(0, x.Length / 480).First(i => Pcm.Rms(x, rate, i * .01, .01) > .01) * .01;
         Assert.InRange(onset, 2, 4); // nothing before PLAY
 
-        // The microphone's 300 Hz first, 600 Hz from where the track has it, with the game's 440 Hz throughout.
+        // The microphone's 300 Hz first, 600 Hz from where the track has it, with the game's 440 Hz and the remote 200 Hz throughout.
         double s = mission.MicSwitch;
         Assert.True(Pcm.Tone(x, rate, 300, onset + .05, s - .15) > 3 * Pcm.Tone(x, rate, 600, onset + .05, s - .15));
         Assert.True(Pcm.Tone(x, rate, 600, onset + s + .1, .15) > 3 * Pcm.Tone(x, rate, 300, onset + s + .1, .15));
         Assert.True(Pcm.Tone(x, rate, 440, onset + .1, .8) > .01);
+        Assert.True(Pcm.Tone(x, rate, 200, onset + .2, .6) > .02, "the remote player's voice");
         double pause = Enumerable.Range(0, 300).Select(i => onset + .5 + i * .01).First(t => Pcm.Rms(x, rate, t, .05) < .002);
         Assert.InRange(pause - onset, .8, 1.3);
         Assert.True(Pcm.Rms(x, rate, pause + .1, .4) < .002, "paused");
