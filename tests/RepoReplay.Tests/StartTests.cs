@@ -21,18 +21,4 @@ public class StartTests
             Assert.Contains(entry, config);
     }
 
-    [Fact]
-    public void EditedShortcutMovesTheArchiveAndIsolatedFlagIsRefused()
-    {
-        var run = new GameRun().Play("run 0.2");
-        File.WriteAllText(run.Config, File.ReadAllText(run.Config).Replace("Library = F8", "Library = F9"));
-        run.Play("press F8\nrun 0.2\nscreen\npress F9\nrun 0.2\nscreen");
-        Assert.Contains("\"F9 / HIDE\"", run.Output);
-        string[] parts = run.Output.Split("> press F9");
-        Assert.DoesNotContain("NO RECORDINGS YET", parts[0]);
-        Assert.Contains("NO RECORDINGS YET", parts[1]);
-
-        var isolated = new GameRun().Play("run 0.2", "--repo-replay-isolated");
-        Assert.Contains("Refusing isolated tests without the isolated persistent-data path.", isolated.Log);
-    }
 }

@@ -24,20 +24,7 @@ namespace UnityEngine
             m_Keys.Insert(i, key);
             return i;
         }
-        public float Evaluate(float time)
-        {
-            if (m_Keys.Count == 0) return 0f;
-            if (time <= m_Keys[0].time) return m_Keys[0].value;
-            Keyframe last = m_Keys[m_Keys.Count - 1];
-            if (time >= last.time) return last.value;
-            int i = 1;
-            while (m_Keys[i].time < time) i++;
-            Keyframe a = m_Keys[i - 1], b = m_Keys[i];
-            float dt = b.time - a.time;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-            return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * a.outTangent * dt + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * b.inTangent * dt;
-        }
+        public float Evaluate(float time) => Curves.Evaluate(m_Keys.ToArray(), time);
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
