@@ -20,5 +20,4 @@ public class StartTests
         foreach (string entry in new[] { "[Recording]", "[Playback]", "[Shortcuts]", "Library = F8", "Record = F6" })
             Assert.Contains(entry, config);
     }
-
 }
