@@ -78,6 +78,6 @@ internal static class Program
         run.levelCurrent = run.levelMainMenu;
         run.BuildLevel();
         MissionBuilder.Font(); // the game's font asset is loaded with the menu
-        //MissionBuilder.Prefabs(run, run.levels[0]);
+        MissionBuilder.Prefabs(run, run.levels[0]);
     }
 }

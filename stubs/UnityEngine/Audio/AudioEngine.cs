@@ -9,7 +9,7 @@ namespace UnityEngine.Audio
 {
     internal static class AudioEngine
     {
-        internal const int OutputRate = 48000, Channels = 2, BlockFrames = 1024;
+        internal const int OutputRate = 48000, Channels = 2, BlockFrames = 1024, DeviceBuffers = 4;
         internal static readonly object Gate = new object();
         static long dspFrames;
         static volatile string outputPath;
@@ -110,7 +110,8 @@ namespace UnityEngine.Audio
                 while (running)
                 {
                     long due = (long)(clock.Elapsed.TotalSeconds * OutputRate);
-                    if (due - produced > OutputRate / 2) produced = due - BlockFrames;
+                    // After a stall the device has underrun: the missed time is lost, and only its queue of DSP buffers is refilled at once.
+                    if (due - produced > DeviceBuffers * BlockFrames) produced = due - DeviceBuffers * BlockFrames;
                     if (due < produced) { Thread.Sleep(Math.Max(1, (int)((produced - due) * 1000 / OutputRate))); continue; }
                     Microphone.Pump();
                     Render(mix, buffer);
