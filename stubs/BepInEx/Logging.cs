@@ -23,8 +23,6 @@ namespace BepInEx.Logging
             }
         }
 
-        internal static void CloseLogFile() { lock (gate) { file?.Dispose(); file = null; } }
-
         static string Line(LogLevel level, string source, object data) => "[" + level.ToString().PadRight(7) + ":" + source.PadLeft(10) + "] " + data;
 
         internal static void Write(LogLevel level, string source, object data)
@@ -45,11 +43,9 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
             m_Keys.Insert(i, key);
             return i;
         }
-        public float Evaluate(float time) => Curves.Evaluate(m_Keys.ToArray(), time);
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));

@@ -19,19 +19,13 @@ namespace UnityEngine
         public T GetComponent<T>() => GameObjectRaw.GetComponent<T>();
         public Component GetComponent(Type type) => GameObjectRaw.GetComponent(type);
         public T[] GetComponents<T>() => GameObjectRaw.GetComponents<T>();
-        public Component[] GetComponents(Type type) => GameObjectRaw.GetComponents(type);
         public T GetComponentInChildren<T>() => GameObjectRaw.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => GameObjectRaw.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => GameObjectRaw.GetComponentInChildren(type);
         public Component GetComponentInChildren(Type type, bool includeInactive) => GameObjectRaw.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => GameObjectRaw.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GameObjectRaw.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => GameObjectRaw.GetComponentsInChildren(includeInactive, results);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => GameObjectRaw.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => GameObjectRaw.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => GameObjectRaw.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type) => GameObjectRaw.GetComponentInParent(type);
-        public Component GetComponentInParent(Type type, bool includeInactive) => GameObjectRaw.GetComponentInParent(type, includeInactive);
     }
 
     public class Behaviour : Component
@@ -117,8 +111,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.Owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutines.ToArray()) if (c.Root == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in Coroutines.ToArray()) c.Stop(); }
     }
 

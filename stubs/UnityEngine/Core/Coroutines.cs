@@ -7,11 +7,6 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -40,14 +35,13 @@ namespace UnityEngine
 
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum WaitKind { NextFrame, EndOfFrame, Seconds, Coroutine, Operation }
+        internal enum WaitKind { NextFrame, EndOfFrame, Coroutine, Operation }
         internal readonly MonoBehaviour Owner;
         internal readonly IEnumerator Root;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool Done;
         internal WaitKind Kind;
         internal int ReadyFrame;
-        internal double ResumeTime;
         internal Coroutine Awaited;
         internal AsyncOperation Operation;
         readonly List<Coroutine> m_Waiters = new List<Coroutine>();
@@ -61,7 +55,6 @@ namespace UnityEngine
             {
                 case WaitKind.EndOfFrame: return endOfFrame;
                 case WaitKind.NextFrame: return !endOfFrame && Time.frameCount >= ReadyFrame;
-                case WaitKind.Seconds: return !endOfFrame && Time.timeAsDouble >= ResumeTime;
                 case WaitKind.Operation: return !endOfFrame && (Operation == null || Operation.isDone);
                 default: return false;
             }
@@ -82,7 +75,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested: m_Stack.Push(nested); continue;
                     case WaitForEndOfFrame _: Kind = WaitKind.EndOfFrame; return;
-                    case WaitForSeconds w: Kind = WaitKind.Seconds; ResumeTime = Time.timeAsDouble + w.Seconds; return;
                     case Coroutine c when c != this:
                         if (c.Done) break;
                         Kind = WaitKind.Coroutine; Awaited = c; c.m_Waiters.Add(this); return;

@@ -17,7 +17,6 @@ namespace UnityEngine
         string m_Tag = "Untagged";
         internal int SceneHandle;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, detached: true) { AttachToSceneRaw(SceneRegistry.ActiveHandle); }
         public GameObject(string name, params Type[] components) : this(name)
         {
@@ -31,7 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public Scene scene => new Scene(SceneHandle);
         public int layer { get => m_Layer; set { if (value < 0 || value > 31) { Debug.LogError("A game object can only be in one layer. The layer needs to be in the range [0...31]"); return; } m_Layer = value; } }
         public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
@@ -98,7 +96,6 @@ namespace UnityEngine
         public T GetComponent<T>() { foreach (var c in ComponentList) if (c is T t && c.IsAlive) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in ComponentList) if (type.IsInstanceOfType(c) && c.IsAlive) return c; return null; }
         public T[] GetComponents<T>() => ComponentList.Where(c => c.IsAlive).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => ComponentList.Where(c => c.IsAlive && type.IsInstanceOfType(c)).ToArray();
 
         internal IEnumerable<Component> ChildComponents(Type type, bool includeInactive)
         {
@@ -118,9 +115,7 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => ChildComponents(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => ChildComponents(type, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ChildComponents(typeof(T), includeInactive).OfType<T>().ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => ChildComponents(type, includeInactive).ToArray();

@@ -22,7 +22,6 @@ namespace Unity.Collections
             if (array == null) throw new ArgumentNullException(nameof(array));
             m_Buffer = (T[])array.Clone(); m_Offset = 0; m_Length = array.Length;
         }
-        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.ToArray(), allocator) { }
 
         public bool IsCreated => m_Buffer != null;
         public int Length => m_Length;
@@ -39,16 +38,6 @@ namespace Unity.Collections
         internal Span<T> AsSpanInternal() => m_Buffer == null ? Span<T>.Empty : new Span<T>(m_Buffer, m_Offset, m_Length);
         public void Dispose() { m_Buffer = null; m_Length = 0; }
         public T[] ToArray() => AsSpanInternal().ToArray();
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            array.AsSpan().CopyTo(AsSpanInternal());
-        }
-        public void CopyTo(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            AsSpanInternal().CopyTo(array);
-        }
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_Length; i++) yield return m_Buffer[m_Offset + i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public bool Equals(NativeArray<T> other) => ReferenceEquals(m_Buffer, other.m_Buffer) && m_Offset == other.m_Offset && m_Length == other.m_Length;

@@ -4,7 +4,6 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public Vector3 angularVelocity { get; set; }
     }
 
     public class Collider : Component

@@ -32,7 +32,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
     public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
     public struct CreateSceneParameters
     {

@@ -82,11 +82,8 @@ namespace UnityEngine
             Application.RaiseLog(text, stackTrace, type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
         public static void LogException(Exception exception, Object context) => LogException(exception);
     }
@@ -123,7 +120,6 @@ namespace UnityEngine
         }
         internal static bool IsAsset(Object o) { lock (s_Registry) return s_Assets.Contains(o); }
         static string Normalize(string path) => path.Replace('\\', '/').Trim('/');
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path, Type systemTypeInstance)
         {

@@ -54,7 +54,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
@@ -72,7 +71,6 @@ namespace UnityEngine
 
         // ---- hierarchy ----
         public Transform parent { get => ParentRaw; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t.ParentRaw != null) t = t.ParentRaw; return t; } }
         public int childCount => ChildrenRaw.Count;
         public Transform GetChild(int index)
         {
@@ -95,7 +93,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == null) p = null;
@@ -138,5 +135,5 @@ namespace UnityEngine
         public int GetSiblingIndex() => Siblings.IndexOf(this);
     }
 
-    public class UnityException : Exception { public UnityException(string message) : base(message) { } public UnityException() { } }
+    public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 }

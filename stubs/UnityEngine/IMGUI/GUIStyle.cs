@@ -8,8 +8,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public sealed class RectOffset

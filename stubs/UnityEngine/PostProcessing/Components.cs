@@ -21,14 +21,6 @@ namespace UnityEngine.Rendering.PostProcessing
             settings.Add(effect);
             return effect;
         }
-
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-        {
-            foreach (var effect in settings)
-                if (effect is T match) { outSetting = match; return true; }
-            outSetting = null;
-            return false;
-        }
     }
 
     public sealed class PostProcessVolume : MonoBehaviour

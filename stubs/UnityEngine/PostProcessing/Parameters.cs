@@ -14,10 +14,8 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public T value;
         public ParameterOverride() : this(default, false) { }
-        public ParameterOverride(T value) : this(value, false) { }
         public ParameterOverride(T value, bool overrideState) { this.value = value; this.overrideState = overrideState; }
         public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(ParameterOverride<T> prop) => prop.value;
     }
 
     [Serializable] public sealed class FloatParameter : ParameterOverride<float> { }

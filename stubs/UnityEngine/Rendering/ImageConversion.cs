@@ -27,7 +27,6 @@ namespace UnityEngine
             return Png.Encode(array, (int)width, (int)height, (int)stride);
         }
 
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null) throw new ArgumentNullException(nameof(tex));

@@ -131,7 +131,6 @@ namespace UnityEngine
         public void SetVector(int nameID, Vector4 value) => Values.Vectors[nameID] = value;
         public void SetFloat(int nameID, float value) => Values.Floats[nameID] = value;
         public void SetInteger(int nameID, int value) => Values.Ints[nameID] = value;
-        public void SetTexture(int nameID, Texture value) => Values.Textures[nameID] = value;
         public Color GetColor(int nameID) { var v = GetVector(nameID); return new Color(v.x, v.y, v.z, v.w); }
         public Vector4 GetVector(int nameID) => Values.Vectors.TryGetValue(nameID, out var v) ? v : default;
         public float GetFloat(int nameID) => Values.Floats.TryGetValue(nameID, out var v) ? v : Values.Ints.TryGetValue(nameID, out var i) ? i : 0;

@@ -229,7 +229,6 @@ namespace UnityEngine.Rendering
         internal sealed class State { public byte[] Data; public bool Done, Error; public Action<AsyncGPUReadbackRequest> Callback; public bool Called; }
         internal readonly State state;
         internal AsyncGPUReadbackRequest(State s) { state = s; }
-        public bool done { get { lock (state) return state.Done; } }
         public bool hasError { get { if (state == null) return true; lock (state) return state.Error; } }
         public void WaitForCompletion() => AsyncGPUReadback.Complete(this);
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct

@@ -21,7 +21,6 @@ namespace UnityEngine
         internal readonly List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
         public void AddParameter(string name, AnimatorControllerParameterType type)
             => parameterList.Add(new AnimatorControllerParameter { name = name, type = type });
-        public void AddParameter(AnimatorControllerParameter parameter) => parameterList.Add(parameter);
     }
 
     public sealed class Animator : Behaviour
@@ -30,7 +29,6 @@ namespace UnityEngine
         RuntimeAnimatorController controller;
         readonly Dictionary<int, double> values = new Dictionary<int, double>();
 
-        public float speed { get; set; } = 1f;
         public bool isInitialized => controller != null;
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -58,7 +56,6 @@ namespace UnityEngine
                 return result;
             }
         }
-        public int parameterCount => controller == null ? 0 : controller.parameterList.Count;
 
         // Unity's parameter hash is the CRC-32 of the name.
         public static int StringToHash(string name)
@@ -87,18 +84,10 @@ namespace UnityEngine
         }
 
         public float GetFloat(int id) => (float)Get(id);
-        public float GetFloat(string name) => (float)Get(StringToHash(name));
-        public void SetFloat(int id, float value) => Set(id, value);
         public void SetFloat(string name, float value) => Set(StringToHash(name), value);
         public int GetInteger(int id) => (int)Get(id);
-        public int GetInteger(string name) => (int)Get(StringToHash(name));
-        public void SetInteger(int id, int value) => Set(id, value);
         public void SetInteger(string name, int value) => Set(StringToHash(name), value);
         public bool GetBool(int id) => Get(id) != 0;
-        public bool GetBool(string name) => Get(StringToHash(name)) != 0;
-        public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f);
         public void SetBool(string name, bool value) => Set(StringToHash(name), value ? 1f : 0f);
-        public void SetTrigger(string name) => Set(StringToHash(name), 1f);
-        public void ResetTrigger(string name) => Set(StringToHash(name), 0f);
     }
 }

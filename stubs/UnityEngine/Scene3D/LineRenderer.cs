@@ -41,7 +41,6 @@ namespace UnityEngine
             get => points.Length;
             set { if (value < 0) value = 0; Array.Resize(ref points, value); }
         }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions)
         {

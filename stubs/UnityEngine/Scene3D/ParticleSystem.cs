@@ -57,12 +57,7 @@ namespace UnityEngine
         }
 
         public int particleCount { get { Sync(); return alive.Count; } }
-        public bool isPlaying { get { Sync(); return playing && !paused; } }
-        public bool isPaused => paused;
-        public bool isStopped { get { Sync(); return !playing && !paused; } }
-        public bool isEmitting { get { Sync(); return playing && emitting && !paused; } }
 
-        public void Play() => Play(true);
         public void Play(bool withChildren) => Each(withChildren, s =>
         {
             s.Sync();
@@ -70,7 +65,6 @@ namespace UnityEngine
             s.playing = true; s.emitting = true; s.paused = false;
         });
         public void Pause(bool withChildren) => Each(withChildren, s => { s.Sync(); s.paused = true; });
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => Each(withChildren, s =>
         {
             s.Sync();
@@ -78,8 +72,6 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { s.alive.Clear(); s.playing = false; }
             else if (s.alive.Count == 0) s.playing = false;
         });
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) => Each(withChildren, s => s.alive.Clear());
 
         void Each(bool withChildren, Action<ParticleSystem> action)
         {
@@ -87,7 +79,6 @@ namespace UnityEngine
             foreach (ParticleSystem system in GetComponentsInChildren<ParticleSystem>(true)) action(system);
         }
 
-        public void Emit(int count) { Sync(); for (int i = 0; i < count; i++) EmitOne(default); playing = true; }
         public void Emit(EmitParams emitParams, int count) { Sync(); for (int i = 0; i < count; i++) EmitOne(emitParams); playing = true; }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length);
@@ -169,9 +160,7 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public Vector3 rotation3D { get; set; }
-            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public Vector3 startSize3D { get; set; }
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Color32 startColor { get; set; }
             public uint randomSeed { get; set; }
             public float startLifetime { get; set; }
@@ -200,11 +189,9 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }

@@ -21,8 +21,6 @@ namespace TMPro
         public string text { get => content; set { content = value ?? ""; dirty = true; } }
         // As in TMP, the font's material reaches the renderer as soon as the font is set.
         public TMP_FontAsset font { get => fontAsset; set { fontAsset = value; dirty = true; OnMeshBuilt(); } }
-        public Color color { get => tint; set { tint = value; dirty = true; } }
-        public float fontSize { get => size; set { size = value; dirty = true; } }
         public Mesh mesh => generated ??= new Mesh { name = "TextMeshPro Mesh" };
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
@@ -89,7 +87,5 @@ namespace TMPro
         }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_SubMesh : MonoBehaviour { }
 }
