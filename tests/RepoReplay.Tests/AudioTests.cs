@@ -34,14 +34,19 @@ static class Pcm
         return mono;
     }
 
-    // Amplitude of one frequency over [from, from + seconds) (Goertzel).
-    internal static double Tone(float[] x, int rate, double hz, double from, double seconds)
+    // Amplitude of one frequency over [from, from + seconds) (Goertzel); hann tapers the window so a loud tone
+    // nearby or one that stops inside the window does not leak into the measured frequency.
+    internal static double Tone(float[] x, int rate, double hz, double from, double seconds, bool hann = false)
     {
         int start = (int)(from * rate), n = Math.Min((int)(seconds * rate), x.Length - start);
         if (start < 0 || n <= 0) return 0;
-        double c = 2 * Math.Cos(2 * Math.PI * hz / rate), s1 = 0, s2 = 0;
-        for (int i = 0; i < n; i++) { double s0 = x[start + i] + c * s1 - s2; s2 = s1; s1 = s0; }
-        return Math.Sqrt(Math.Max(0, s1 * s1 + s2 * s2 - c * s1 * s2)) * 2 / n;
+        double c = 2 * Math.Cos(2 * Math.PI * hz / rate), s1 = 0, s2 = 0, weight = 0;
+        for (int i = 0; i < n; i++)
+        {
+            double w = hann ? .5 - .5 * Math.Cos(2 * Math.PI * i / n) : 1, s0 = w * x[start + i] + c * s1 - s2;
+            weight += w; s2 = s1; s1 = s0;
+        }
+        return Math.Sqrt(Math.Max(0, s1 * s1 + s2 * s2 - c * s1 * s2)) * 2 / weight;
     }
 
     internal static double Rms(float[] x, int rate, double from, double seconds)
@@ -110,7 +115,8 @@ public class AudioTests : IClassFixture<RecordedMission>
         Assert.True(Pcm.Tone(mic, micRate, 600, s + .1, .6) > .3);
         var voice = Pcm.Read(mission.Replay + ".v001.wav", out int voiceRate);
         Assert.Equal(Pcm.Rate, voiceRate);
-        Assert.True(Pcm.Tone(voice, voiceRate, 200, .2, 1) > .3);
+        // In 0.1 s windows: where the 1 s voice loops, the next talk spurt is stamped from its own arrival, so the tone's phase jumps there.
+        Assert.True(Enumerable.Range(0, 10).Count(i => Pcm.Tone(voice, voiceRate, 200, .2 + i * .1, .1) > .3) >= 8);
     }
 
     [Fact]
@@ -164,7 +170,9 @@ public class AudioTests : IClassFixture<RecordedMission>
         var x = Pcm.Read(speakers, out int rate);
         double onset = Enumerable.Range(0, x.Length / 480).First(i => Pcm.Rms(x, rate, i * .01, .01) > .01) * .01;
         Assert.True(Pcm.Tone(x, rate, 300, onset + .1, .4) > .05);
-        Assert.True(Pcm.Tone(x, rate, 440, onset + .1, .4) < .002, "game sound muted");
+        // The game's 440 Hz while the microphone still says 300 Hz: its switch to 600 Hz (MicSwitch, 0.4-0.6 s from run to run)
+        // would leak into 440 Hz. Heard unmuted, this measures about 0.06.
+        Assert.True(Pcm.Tone(x, rate, 440, onset + .1, mission.MicSwitch - .15, hann: true) < .002, "game sound muted");
 
         run.Play(Open + "click AUDIO\nrun 0.1\nscreen\nclick DEFAULT\nrun 0.1\nscreen\nclick PLAY\nrun 0.3\nobjects Jaw");
         string[] screens = run.Output.Split("> click DEFAULT");
