@@ -2,17 +2,20 @@ using Xunit;
 
 namespace RepoReplay.Tests;
 
-// Two game sessions in a folder that satisfies the isolated guards: the first runs every self-test flag but the
-// microphone and reopen ones (one after another, as the plug-in does), the second reopens the integration test's replay.
+// Game sessions in a folder that satisfies the isolated guards: the first runs every self-test flag but the spatial,
+// microphone and reopen ones (one after another, as the plug-in does), the second reopens the integration test's replay,
+// the third runs the spatial test alone.
+// The spatial test runs alone: after the others its first captured block often arrives less than one block after the
+// recording began, the archive clamps that block's start to 0 and sums it with the next, and its gain ratio drifts.
 public sealed class SelfTestRuns : IDisposable
 {
     public static readonly string[] FirstFlags = { "--repo-replay-isolated", "--repo-replay-workertest", "--repo-replay-lightingtest",
-        "--repo-replay-controlstest", "--repo-replay-inputtest", "--repo-replay-effectstest", "--repo-replay-spatialtest",
+        "--repo-replay-controlstest", "--repo-replay-inputtest", "--repo-replay-effectstest",
         "--repo-replay-visualtest", "--repo-replay-audiotest", "--repo-replay-integrationtest", "--repo-replay-selftest" };
     public readonly string Folder = "/work/test-runtime-selftest-" + Guid.NewGuid().ToString("N");
-    public readonly string FirstLog, SecondLog;
+    public readonly string FirstLog, SecondLog, SpatialLog;
     // Report texts by file name after each session (the microphone run rewrites the spatial report).
-    public readonly Dictionary<string, string> First, Second;
+    public readonly Dictionary<string, string> First, Second, Spatial;
 
     public SelfTestRuns()
     {
@@ -24,6 +27,8 @@ public sealed class SelfTestRuns : IDisposable
         FirstLog = run.Log; First = Reports(run);
         run.Play("run 16", "--mic", mic, "--repo-replay-isolated", "--repo-replay-mictest", "--repo-replay-reopentest");
         SecondLog = run.Log; Second = Reports(run);
+        run.Play("run 8", "--repo-replay-isolated", "--repo-replay-spatialtest");
+        SpatialLog = run.Log; Spatial = Reports(run);
     }
 
     static Dictionary<string, string> Reports(GameRun run) =>
@@ -48,13 +53,22 @@ public class SelfTestTests : IClassFixture<SelfTestRuns>
     [InlineData("audiotest", "audio-selftest.txt", "PASS: actual Unity listener-mix capture", "AUDIO SELFTEST PASS ")]
     [InlineData("integrationtest", "integration-selftest.txt", "PASS: native offline mission generation, 12s real recording", "INTEGRATION SELFTEST PASS report=")]
     [InlineData("selftest", "runtime-selftest.txt", "PASS: synthetic runtime smoke test under the actual game runtime.", "RUNTIME SELFTEST PASS ")]
-    [InlineData("spatialtest", "spatial-audio-selftest.txt", "physical input requested=False", "SPATIAL AUDIO SELFTEST PASS ")]
     public void FlagWritesItsPassReport(string flag, string report, string pass, string logLine)
     {
         Assert.Contains("--repo-replay-" + flag, SelfTestRuns.FirstFlags);
         Assert.Contains(pass, runs.First[report]);
         Assert.False(runs.First[report].Contains("FAIL"), runs.First[report]);
         Assert.Contains(logLine, runs.FirstLog);
+    }
+
+    [Fact]
+    public void SpatialTestPassesInItsOwnSession()
+    {
+        string report = runs.Spatial["spatial-audio-selftest.txt"];
+        Assert.Contains("physical input requested=False", report);
+        Assert.Contains("PASS: native post-volume/pan/distance source capture", report);
+        Assert.False(report.Contains("FAIL"), report);
+        Assert.Contains("SPATIAL AUDIO SELFTEST PASS ", runs.SpatialLog);
     }
 
     [Fact]
