@@ -251,8 +251,9 @@ namespace RepoReplay
                 // does it toggle the replay HUD.
                 if (Input.GetKeyDown(KeyCode.Escape))
                 {
-                    // Cancel an in-flight load (ESC "back" path).
-                    if (Player.IsLoading) Player.CancelLoad();
+                    // Cancel an in-flight load (ESC "back" path). The frame is recorded so this
+                    // Escape cannot also hide the archive when the load ends in the same frame.
+                    if (Player.IsLoading) { Player.CancelLoad(); ui.ConsumeEscapeThisFrame(); }
                     else if (Player.IsActive && !ui.BlockingModal)
                         ui.ToggleHudFromEscape();
                 }

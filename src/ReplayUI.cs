@@ -84,13 +84,15 @@ namespace RepoReplay
             Visible = !Visible;
             escapeFrame = Time.frameCount;
         }
+        internal void ConsumeEscapeThisFrame() { escapeFrame = Time.frameCount; }
         internal Rect InputRect { get; private set; }
         public void Draw()
         {
             if (owner == null) return;
-            // ToggleHudFromEscape records the frame it ran on. The same Escape KeyDown then
-            // arrives here in that frame's GUI pass and is consumed. Otherwise ConsumeOverlayEvent
-            // would treat it as a second Escape and undo the toggle at once.
+            // ToggleHudFromEscape and an Escape load cancel record the frame they ran on. The same
+            // Escape KeyDown then arrives here in that frame's GUI pass and is consumed. Otherwise
+            // ConsumeOverlayEvent would treat it as a second Escape and undo the toggle, or hide the
+            // archive that a cancelled load has just returned to.
             if (escapeFrame == Time.frameCount &&
                 Event.current.type == EventType.KeyDown &&
                 Event.current.keyCode == KeyCode.Escape)

@@ -69,7 +69,8 @@ public class PlaybackTests
     [Fact]
     public void CancelledLoadLeavesTheMainMenuAsItWas()
     {
-        var run = new GameRun().Play("mission\nrun 1.5\nmenu\nrun 1.5\npress F8\nrun 0.3\nobjects\nclick OPEN\nrun 0.05\nclick CANCEL / ESC\nrun 0.3\nscreen\nobjects");
+        var run = new GameRun().Play("mission\nrun 1.5\nmenu\nrun 1.5\npress F8\nrun 0.3\nobjects\nclick OPEN\nrun 0.05\nclick CANCEL / ESC\nrun 0.3\nscreen\nobjects" +
+            "\nclick OPEN\nrun 0.15\npress Escape\nrun 0.3\nscreen"); // Escape while the replay scene is being built
         Assert.Contains("\"Replay loading cancelled.\"", run.Output);
         Assert.DoesNotContain("REPLAY LOAD COMPLETE", run.Log);
         string after = run.Output.Substring(run.Output.IndexOf("> click CANCEL", StringComparison.Ordinal));
@@ -77,6 +78,10 @@ public class PlaybackTests
         Assert.Contains("scene: Main Menu", after);
         string[] lists = run.Output.Split("> objects\n");
         Assert.Equal(lists[1].Split("> ")[0], lists[2].Split("> ")[0]);
+        string escaped = run.Output.Substring(run.Output.IndexOf("> press Escape", StringComparison.Ordinal));
+        Assert.Contains("RALSANOR'S REPLAY / ARCHIVE", escaped);
+        Assert.Contains("\"Replay loading cancelled.\"", escaped);
+        Assert.Contains("scene: Main Menu", escaped);
     }
 
     [Fact]
