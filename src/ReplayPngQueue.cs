@@ -2,7 +2,6 @@ namespace RepoReplay;
 
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using UnityEngine;
@@ -30,10 +29,6 @@ internal sealed class ReplayPngQueue : IDisposable
 
     internal void Enqueue(byte[] rgba32, int width, int height, Action<byte[]> done)
     {
-        if (rgba32 == null) throw new ArgumentNullException(nameof(rgba32));
-        if (done == null) throw new ArgumentNullException(nameof(done));
-        if (width < 1 || height < 1 || rgba32.LongLength != (long)width * height * 4)
-            throw new ArgumentException("Pixel data does not hold " + width + "x" + height + " RGBA32 pixels.", nameof(rgba32));
         lock (gate)
         {
             if (disposed) throw new ObjectDisposedException(nameof(ReplayPngQueue));
@@ -63,7 +58,6 @@ internal sealed class ReplayPngQueue : IDisposable
             try
             {
                 var png = ImageConversion.EncodeArrayToPNG(job.Pixels, GraphicsFormat.R8G8B8A8_UNorm, (uint)job.Width, (uint)job.Height);
-                if (png == null || png.Length == 0) throw new InvalidDataException("PNG encoding produced no data.");
                 bool dropped; lock (gate) dropped = disposed;
                 if (!dropped) job.Done(png);
             }

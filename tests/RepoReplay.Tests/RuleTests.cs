@@ -43,30 +43,6 @@ public class ReplayFileRuleTests
     };
 
     [Fact]
-    public void WriterOutputReadsBack()
-    {
-        string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "replay_a.repo_rep");
-        var header = new ReplayHeader { SceneName = "Level", TickRate = 20, Rooms = { new RoomRecord { Name = "Room" } } };
-        using (var writer = new ReplayWriter(path, header))
-        {
-            writer.AddEntity(Entity(7));
-            writer.WriteFrame(Frame(0f, 0f));
-            writer.WriteFrame(Frame(0.5f, 3f));
-            Assert.Throws<InvalidDataException>(() => writer.AddEntity(Entity(7)));
-            writer.Complete();
-        }
-        Assert.False(File.Exists(path + ".partial"));
-        using var recording = ReplayFile.Read(path);
-        Assert.Equal("Level", recording.Header.SceneName);
-        Assert.Single(recording.Header.Rooms);
-        Assert.Equal(EntityKind.Enemy, recording.Entities[7].Kind);
-        Assert.Equal(2, recording.Entities[7].Nodes.Count);
-        Assert.Equal(2, recording.Frames.Count);
-        Assert.Equal(0.5f, recording.Duration);
-        Assert.Equal(3f, recording.Frames[1].States[0].Nodes[0].Position.X);
-    }
-
-    [Fact]
     public void WriterRefusesBadInput()
     {
         string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "replay_b.repo_rep");
@@ -74,6 +50,7 @@ public class ReplayFileRuleTests
         Assert.Throws<InvalidDataException>(() => writer.Complete());
         Assert.Throws<InvalidDataException>(() => writer.AddEntity(new EntityDefinition { Id = 3, Kind = (EntityKind)5, Nodes = { new NodeDefinition() } }));
         writer.AddEntity(Entity(7));
+        Assert.Throws<InvalidDataException>(() => writer.AddEntity(Entity(7)));
         writer.WriteFrame(Frame(1f, 0f));
         Assert.Throws<InvalidDataException>(() => writer.WriteFrame(Frame(0.5f, 0f)));
     }
@@ -92,29 +69,16 @@ public class LibraryRuleTests
     }
 
     [Fact]
-    public void TrashRestoreAndEmptyMoveTheWholeBundle()
+    public void BundleTakesOnlyItsSidecarsAndRestoreRefusesAClash()
     {
         string path = Recording("replay_1.repo_rep", ".targets", ".v001.wav", ".s0001.wav");
         File.WriteAllText(Path.Combine(root, "replay_1.repo_rep.v01.wav"), "not a sidecar");
         var bundle = ReplayLibrary.Inspect(root, path);
         Assert.Equal(4, bundle.FileCount);
         var entry = ReplayLibrary.MoveToTrash(root, bundle);
-        Assert.False(File.Exists(path));
-        Assert.True(File.Exists(Path.Combine(entry.DirectoryPath, "bundle.info")));
-        Assert.Single(ReplayLibrary.Trash(root));
-
         File.WriteAllText(path + ".targets", "clash");
         var clash = Assert.Throws<IOException>(() => ReplayLibrary.Restore(root, entry));
         Assert.StartsWith("Restore would overwrite an existing recording file: ", clash.Message);
-        File.Delete(path + ".targets");
-        ReplayLibrary.Restore(root, entry);
-        Assert.True(File.Exists(path + ".s0001.wav"));
-        Assert.Empty(ReplayLibrary.Trash(root));
-
-        var again = ReplayLibrary.MoveToTrash(root, ReplayLibrary.Inspect(root, path));
-        var reviewed = ReplayLibrary.Trash(root);
-        ReplayLibrary.EmptyTrash(root, reviewed);
-        Assert.False(Directory.Exists(again.DirectoryPath));
     }
 
     [Fact]

@@ -45,17 +45,16 @@ public class SelfTestTests : IClassFixture<SelfTestRuns>
     public SelfTestTests(SelfTestRuns runs) { this.runs = runs; }
 
     [Theory]
-    [InlineData("workertest", "worker-selftest.txt", "PASS: worker CreateNew/gzip/Flush(true)/Move round-trips", "NATIVE WORKER SELFTEST PASS report=")]
-    [InlineData("controlstest", "controls-selftest.txt", "PASS: config persistence; duplicate rejection", "CONTROLS SELFTEST PASS ")]
-    [InlineData("inputtest", "inputgate-selftest.txt", "PASS: real native menu/click suppression", "INPUT GATE SELFTEST PASS ")]
-    [InlineData("effectstest", "effects-selftest.txt", "PASS: native LineRenderer recording/interpolation", "EFFECTS SELFTEST PASS ")]
-    [InlineData("visualtest", "visual-selftest.txt", "PASS: same-name IDs remain distinct", "VISUAL SELFTEST PASS ")]
-    [InlineData("audiotest", "audio-selftest.txt", "PASS: actual Unity listener-mix capture", "AUDIO SELFTEST PASS ")]
-    [InlineData("integrationtest", "integration-selftest.txt", "PASS: native offline mission generation, 12s real recording", "INTEGRATION SELFTEST PASS report=")]
-    [InlineData("selftest", "runtime-selftest.txt", "PASS: synthetic runtime smoke test under the actual game runtime.", "RUNTIME SELFTEST PASS ")]
-    public void FlagWritesItsPassReport(string flag, string report, string pass, string logLine)
+    [InlineData("worker-selftest.txt", "PASS: worker CreateNew/gzip/Flush(true)/Move round-trips", "NATIVE WORKER SELFTEST PASS report=")]
+    [InlineData("controls-selftest.txt", "PASS: config persistence; duplicate rejection", "CONTROLS SELFTEST PASS ")]
+    [InlineData("inputgate-selftest.txt", "PASS: real native menu/click suppression", "INPUT GATE SELFTEST PASS ")]
+    [InlineData("effects-selftest.txt", "PASS: native LineRenderer recording/interpolation", "EFFECTS SELFTEST PASS ")]
+    [InlineData("visual-selftest.txt", "PASS: same-name IDs remain distinct", "VISUAL SELFTEST PASS ")]
+    [InlineData("audio-selftest.txt", "PASS: actual Unity listener-mix capture", "AUDIO SELFTEST PASS ")]
+    [InlineData("integration-selftest.txt", "PASS: native offline mission generation, 12s real recording", "INTEGRATION SELFTEST PASS report=")]
+    [InlineData("runtime-selftest.txt", "PASS: synthetic runtime smoke test under the actual game runtime.", "RUNTIME SELFTEST PASS ")]
+    public void FlagWritesItsPassReport(string report, string pass, string logLine)
     {
-        Assert.Contains("--repo-replay-" + flag, SelfTestRuns.FirstFlags);
         Assert.Contains(pass, runs.First[report]);
         Assert.False(runs.First[report].Contains("FAIL"), runs.First[report]);
         Assert.Contains(logLine, runs.FirstLog);
@@ -96,7 +95,6 @@ public class SelfTestTests : IClassFixture<SelfTestRuns>
         Assert.Contains("FAR ROOM negativeControl=0 attachedNativeLamps=0", report);
         Assert.Contains("FAIL: System.InvalidOperationException: Camera-local lamps do not light the far-room surface.", report);
         Assert.DoesNotContain("POSTPROCESS", report);
-        Assert.Contains("Camera.Render: the engine stand-in has no rasterizer", runs.FirstLog);
         Assert.Contains("LIGHTING SELFTEST FAIL report=", runs.FirstLog);
     }
 

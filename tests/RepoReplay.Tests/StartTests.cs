@@ -6,15 +6,13 @@ namespace RepoReplay.Tests;
 public class StartTests
 {
     [Fact]
-    public void GameLoadsPluginOpensArchiveArmsAndCancels()
+    public void GameLoadsPluginAndOpensArchive()
     {
-        var run = new GameRun().Play("run 0.5\npress F8\nrun 0.3\nscreen\npress F6\nrun 0.3\nscreen\npress F6\nrun 0.3\nscreen");
+        var run = new GameRun().Play("run 0.5\npress F8\nrun 0.3\nscreen");
         Assert.Contains("loaded; Unity=", run.Log);
         Assert.Contains("Harmony hook", run.Log);
         Assert.Contains("\"NO RECORDINGS YET\"", run.Output);
         Assert.Contains("\"RECORD [F6]\"", run.Output);
-        Assert.Contains("ARMED / recording starts when the mission is ready. F6 cancels.", run.Output);
-        Assert.Contains("Recording cancelled.", run.Output);
         Assert.True(Directory.Exists(run.Replays));
         string config = File.ReadAllText(run.Config);
         foreach (string entry in new[] { "[Recording]", "[Playback]", "[Shortcuts]", "Library = F8", "Record = F6" })

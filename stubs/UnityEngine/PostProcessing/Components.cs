@@ -33,11 +33,8 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public sealed class PostProcessLayer : MonoBehaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
-
         public Transform volumeTrigger;
         public LayerMask volumeLayer;
-        public Antialiasing antialiasingMode;
         private PostProcessResources m_Resources;
         // Rendering is not rebuilt; the flag only records that temporal history must start over.
         private bool m_ResetHistory = true;
