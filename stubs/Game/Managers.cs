@@ -81,17 +81,14 @@ public class LevelGenerator : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main }
-
     public static GameDirector instance;
     public int Seed;
-    public gameState currentState = gameState.Load;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetStart() { currentState = gameState.Start; }
+    public void SetStart() { }
 }
 
 public class AssetManager : MonoBehaviour
@@ -107,14 +104,11 @@ public class GameManager : MonoBehaviour
     public enum LobbyTypes { Public, Private }
 
     public static GameManager instance;
-    public int gameMode;
-    public bool connectRandom;
-    public LobbyTypes lobbyType;
 
     private void Awake() { instance = this; }
-    public void SetGameMode(int mode) { gameMode = mode; }
-    public void SetConnectRandom(bool value) { connectRandom = value; }
-    public void SetLobbyType(LobbyTypes type) { lobbyType = type; }
+    public void SetGameMode(int mode) { }
+    public void SetConnectRandom(bool value) { }
+    public void SetLobbyType(LobbyTypes type) { }
 }
 
 public class StatsManager : MonoBehaviour

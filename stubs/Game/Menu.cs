@@ -100,7 +100,6 @@ public class MenuButton : MonoBehaviour
 
 public class MenuCursor : MonoBehaviour
 {
-    public float showTimer;
     bool overridden;
     Vector3 overridePosition;
 
@@ -109,11 +108,10 @@ public class MenuCursor : MonoBehaviour
     {
         transform.localPosition = overridden ? overridePosition : Input.mousePosition;
         overridden = false;
-        if (showTimer > 0f) showTimer -= Time.deltaTime;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show() { showTimer = 0.1f; }
+    public void Show() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OverridePosition(Vector3 position) { overridePosition = position; overridden = true; }

@@ -36,7 +36,7 @@ internal static class MissionBuilder
         Enemy(new Vector3(3f, 0f, 3f));
 
         var vase = Prop<ValuableObject>("Valuable Vase (Clone)", null, new Vector3(-2f, 0.4f, 3f), new Vector3(0.4f, 0.8f, 0.4f), new Color(0.2f, 0.4f, 0.8f));
-        vase.gameObject.AddComponent<PhysGrabObject>().rb = vase.GetComponent<Rigidbody>();
+        vase.gameObject.AddComponent<PhysGrabObject>();
         vase.gameObject.AddComponent<MissionSwing>().axis = Vector3.forward;
         var cart = Prop<PhysGrabObject>("Cart (Clone)", null, new Vector3(-3f, 0.5f, -3f), new Vector3(1.2f, 0.8f, 0.8f), new Color(0.6f, 0.6f, 0.6f));
         cart.gameObject.AddComponent<MissionMover>().offset = new Vector3(2f, 0f, 0f);
@@ -76,7 +76,7 @@ internal static class MissionBuilder
         run.singleplayerPool["Enemies/Enemy - Duck"] = Asset("Enemies/Enemy - Duck", Enemy(Vector3.zero));
         run.singleplayerPool["Items/Door"] = Asset("Items/Door", Prop<PhysGrabHinge>("Door", null, Vector3.zero, new Vector3(0.1f, 2.2f, 1.2f), new Color(0.5f, 0.3f, 0.2f)).gameObject);
         var vase = Prop<ValuableObject>("Valuable Vase", null, Vector3.zero, new Vector3(0.4f, 0.8f, 0.4f), new Color(0.2f, 0.4f, 0.8f));
-        vase.gameObject.AddComponent<PhysGrabObject>().rb = vase.GetComponent<Rigidbody>();
+        vase.gameObject.AddComponent<PhysGrabObject>();
         run.singleplayerPool["Valuables/Valuable Vase"] = Asset("Valuables/Valuable Vase", vase.gameObject);
         run.singleplayerPool["Items/Cart"] = Asset("Items/Cart", Prop<PhysGrabObject>("Cart", null, Vector3.zero, new Vector3(1.2f, 0.8f, 0.8f), new Color(0.6f, 0.6f, 0.6f)).gameObject);
     }
@@ -232,7 +232,7 @@ internal static class MissionBuilder
         enable.SetParent(parent.transform, false);
         var controller = new GameObject("Controller");
         controller.transform.SetParent(enable, false);
-        controller.AddComponent<Enemy>().EnemyParent = parent;
+        controller.AddComponent<Enemy>();
         controller.AddComponent<Rigidbody>().isKinematic = true;
         var body = Box("Body", controller.transform, new Vector3(0f, 0.5f, 0f), new Vector3(0.6f, 0.6f, 0.8f), Mat("Duck", new Color(0.9f, 0.8f, 0.2f)));
         Box("Head", body.transform, new Vector3(0f, 0.9f, 0.4f), new Vector3(0.5f, 0.5f, 0.4f), Mat("Duck Head", new Color(0.9f, 0.8f, 0.2f)));

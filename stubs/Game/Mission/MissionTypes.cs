@@ -77,13 +77,13 @@ public class PlayerAvatarTalkAnimation : MonoBehaviour
     }
 }
 
-public class EnemyParent : MonoBehaviour { public string enemyName = "Duck"; }
-public class Enemy : MonoBehaviour { public EnemyParent EnemyParent; }
-public class PhysGrabObject : MonoBehaviour { public Rigidbody rb; }
-public class PhysGrabHinge : MonoBehaviour { public float hingeAngle; }
-public class TruckDoor : MonoBehaviour { public bool doorOpen; }
-public class ValuableObject : MonoBehaviour { public float dollarValueCurrent = 1000f; }
-public class Interaction : MonoBehaviour { public bool pressed; }
+public class EnemyParent : MonoBehaviour { }
+public class Enemy : MonoBehaviour { }
+public class PhysGrabObject : MonoBehaviour { }
+public class PhysGrabHinge : MonoBehaviour { }
+public class TruckDoor : MonoBehaviour { }
+public class ValuableObject : MonoBehaviour { }
+public class Interaction : MonoBehaviour { }
 public class ExtractionPoint : MonoBehaviour { public int haulGoal = 5000; public int haulCurrent; }
 
 public class RoomVolume : MonoBehaviour

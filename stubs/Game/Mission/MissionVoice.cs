@@ -59,7 +59,6 @@ public class PlayerVoiceChat : MonoBehaviour
         public bool captureEnabled;
         public bool disposed;
         public AudioSource audioSource;
-        public long framesProcessed;
         public float loudness;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -68,7 +67,7 @@ public class PlayerVoiceChat : MonoBehaviour
             if (disposed || _samples == null) return;
             float peak = 0f;
             foreach (short sample in _samples) peak = Math.Max(peak, Math.Abs(sample / 32768f));
-            Count(_samples.Length, _active ? peak : 0f);
+            Count(_active ? peak : 0f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -77,10 +76,10 @@ public class PlayerVoiceChat : MonoBehaviour
             if (disposed || _samples == null) return;
             float peak = 0f;
             foreach (float sample in _samples) peak = Math.Max(peak, Math.Abs(sample));
-            Count(_samples.Length, _active ? peak : 0f);
+            Count(_active ? peak : 0f);
         }
 
-        void Count(int samples, float peak) { framesProcessed += samples / Math.Max(1, channels); loudness = peak; }
+        void Count(float peak) { loudness = peak; }
     }
 }
 
