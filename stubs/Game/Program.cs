@@ -48,7 +48,7 @@ internal static class Program
         foreach (string file in new[] { "RepoReplay.dll", "0Harmony.dll" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(plugins, file), true);
 
-        EngineLoop.Configure(Path.Combine(game, "REPO_Data"), data);
+        EngineLoop.Configure(data);
         if (GameSettings.Mic != null) Microphone.SourceWavPath = Path.GetFullPath(GameSettings.Mic);
         if (GameSettings.Speakers != null) AudioSettings.OutputWavPath = Path.GetFullPath(GameSettings.Speakers);
         Chainloader.Initialize(Path.Combine(game, "REPO.exe"));

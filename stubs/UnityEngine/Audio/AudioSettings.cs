@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine, written for this project: AudioSettings (output rate, DSP clock, and the speakers' WAV file).
+// Stand-in for the Unity engine, written for this project: AudioSettings (output rate and the speakers' WAV file).
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -6,7 +6,6 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static int outputSampleRate => AudioEngine.OutputRate;
-        public static double dspTime => AudioEngine.DspFrames / (double)AudioEngine.OutputRate;
 
         // Stand-in setting: when it names a file, the speakers write the final mix there (16-bit stereo WAV).
         public static string OutputWavPath { get => AudioEngine.OutputPath; set => AudioEngine.OutputPath = value; }

@@ -58,7 +58,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Awoken, Started;
-        internal int ExecutionOrder, CreationIndex;
+        internal int ExecutionOrder;
         internal readonly List<Coroutine> Coroutines = new List<Coroutine>();
         MessageCache m_Messages;
         internal MessageCache Messages => m_Messages ??= MessageCache.For(GetType());

@@ -42,7 +42,6 @@ namespace UnityEngine
         internal bool Done;
         internal WaitKind Kind;
         internal int ReadyFrame;
-        internal Coroutine Awaited;
         internal AsyncOperation Operation;
         readonly List<Coroutine> m_Waiters = new List<Coroutine>();
 
@@ -77,7 +76,7 @@ namespace UnityEngine
                     case WaitForEndOfFrame _: Kind = WaitKind.EndOfFrame; return;
                     case Coroutine c when c != this:
                         if (c.Done) break;
-                        Kind = WaitKind.Coroutine; Awaited = c; c.m_Waiters.Add(this); return;
+                        Kind = WaitKind.Coroutine; c.m_Waiters.Add(this); return;
                     case AsyncOperation op: Kind = WaitKind.Operation; Operation = op; return;
                 }
                 Kind = WaitKind.NextFrame; ReadyFrame = Time.frameCount + 1;

@@ -12,7 +12,7 @@ namespace UnityEngine
         static volatile bool s_QuitRequested;
         static bool s_Quit;
         public static bool QuitRequested { get => s_QuitRequested; set => s_QuitRequested = value; }
-        public static void Configure(string dataPath, string persistentDataPath) => Application.Configure(dataPath, persistentDataPath);
+        public static void Configure(string persistentDataPath) => Application.Configure(persistentDataPath);
         public static void RunFrame() => EnginePlayerLoop.RunFrame();
         public static void RunSeconds(double seconds)
         {
@@ -37,7 +37,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<(Object obj, double at)> s_Destroys = new List<(Object, double)>();
-        static int s_Creation;
         static double s_LastFrameStart = -1;
         static Thread s_MainThread;
         internal static bool IsMainThread => s_MainThread == null || Thread.CurrentThread == s_MainThread;
@@ -46,7 +45,6 @@ namespace UnityEngine
         internal static void RegisterBehaviour(MonoBehaviour mb)
         {
             mb.ExecutionOrder = mb.Messages.ExecutionOrder;
-            mb.CreationIndex = ++s_Creation;
             int i = s_Behaviours.Count;
             while (i > 0 && s_Behaviours[i - 1].ExecutionOrder > mb.ExecutionOrder) i--;
             s_Behaviours.Insert(i, mb);

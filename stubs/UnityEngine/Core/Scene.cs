@@ -14,31 +14,17 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         bool m_Done;
-        Action<AsyncOperation> m_Completed;
         public bool isDone => m_Done;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_Done) value(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
         internal void Complete()
         {
             if (m_Done) return;
             m_Done = true;
-            try { m_Completed?.Invoke(this); } catch (Exception e) { Debug.LogException(e); }
         }
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-    public struct CreateSceneParameters
-    {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
-    }
-
     public struct SceneHandle : IEquatable<SceneHandle>
     {
         readonly int m_Value;
@@ -164,8 +150,7 @@ namespace UnityEngine.SceneManagement
             SceneRegistry.ActiveHandle = d.Handle;
             return true;
         }
-        public static Scene CreateScene(string sceneName) => CreateScene(sceneName, new CreateSceneParameters(LocalPhysicsMode.None));
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
+        public static Scene CreateScene(string sceneName)
         {
             if (string.IsNullOrEmpty(sceneName)) throw new ArgumentException("sceneName is empty");
             if (SceneRegistry.Loaded(true).Any(s => s.Name == sceneName)) throw new ArgumentException("A scene named '" + sceneName + "' already exists.");

@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         static double s_Time, s_UnscaledTime, s_LastFrameRealtime = -1;
-        static float s_DeltaTime, s_UnscaledDeltaTime, s_TimeScale = 1f;
+        static float s_DeltaTime, s_UnscaledDeltaTime;
         static int s_FrameCount;
         internal static double Realtime => s_Clock.Elapsed.TotalSeconds;
         public static float time => (float)s_Time;
@@ -22,7 +22,6 @@ namespace UnityEngine
         public static float deltaTime => s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         const float MaximumDeltaTime = 0.33333334f;
-        public static float timeScale { get => s_TimeScale; set => s_TimeScale = value < 0f ? 0f : value; }
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)Realtime;
 
@@ -33,9 +32,9 @@ namespace UnityEngine
             s_LastFrameRealtime = now;
             s_UnscaledDeltaTime = (float)unscaled;
             double clamped = Math.Min(unscaled, MaximumDeltaTime);
-            s_DeltaTime = (float)(clamped * s_TimeScale);
+            s_DeltaTime = (float)clamped;
             s_UnscaledTime += unscaled;
-            s_Time += clamped * s_TimeScale;
+            s_Time += clamped;
             s_FrameCount++;
         }
     }
@@ -45,17 +44,15 @@ namespace UnityEngine
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        static string s_DataPath, s_PersistentDataPath;
+        static string s_PersistentDataPath;
         static readonly Assembly s_Entry = Assembly.GetEntryAssembly();
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        internal static void Configure(string dataPath, string persistentDataPath)
+        internal static void Configure(string persistentDataPath)
         {
-            s_DataPath = Path.GetFullPath(dataPath).Replace('\\', '/');
             s_PersistentDataPath = Path.GetFullPath(persistentDataPath).Replace('\\', '/');
             Directory.CreateDirectory(s_PersistentDataPath);
         }
-        public static string dataPath => s_DataPath ??= Path.Combine(AppContext.BaseDirectory, (s_Entry?.GetName().Name ?? "Game") + "_Data").Replace('\\', '/');
         public static string persistentDataPath => s_PersistentDataPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), productName).Replace('\\', '/');
         static string productName => s_Entry?.GetName().Name ?? "Game";
         public static string version => s_Entry?.GetName().Version?.ToString(3) ?? "1.0.0";

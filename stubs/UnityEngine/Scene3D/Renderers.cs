@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] shared = new Material[0];
-        readonly HashSet<Material> instances = new HashSet<Material>();
         MaterialPropertyBlock whole;
         readonly Dictionary<int, MaterialPropertyBlock> perMaterial = new Dictionary<int, MaterialPropertyBlock>();
         Bounds? boundsOverride;
@@ -38,24 +37,6 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set => shared = value == null ? new Material[0] : (Material[])value.Clone(); }
         public void GetSharedMaterials(List<Material> result) { result.Clear(); result.AddRange(shared); }
         public void SetSharedMaterials(List<Material> materials) => shared = materials.ToArray();
-
-        // material/materials hand out per-renderer copies made on first access, as Unity does.
-        public Material material { get => Instance(0); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
-            set => sharedMaterials = value;
-        }
-        Material Instance(int index)
-        {
-            if (index >= shared.Length || shared[index] == null) return null;
-            if (!instances.Contains(shared[index]))
-            {
-                var copy = new Material(shared[index]) { name = shared[index].name + " (Instance)" };
-                shared = (Material[])shared.Clone(); shared[index] = copy; instances.Add(copy);
-            }
-            return shared[index];
-        }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => CopyBlock(whole, properties);
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
@@ -86,16 +67,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !ownsMesh) { sharedMesh = Object.Instantiate(sharedMesh); ownsMesh = true; }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownsMesh = true; }
-        }
-        bool ownsMesh;
     }
 
     public sealed class SkinnedMeshRenderer : Renderer
