@@ -27,8 +27,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
@@ -42,7 +40,7 @@ namespace BepInEx
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException("Plugin " + GetType().FullName + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Metadata = metadata };
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata.Name + " v" + metadata.Version);
         }

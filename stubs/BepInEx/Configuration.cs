@@ -35,10 +35,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -46,7 +43,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue == null || minValue == null || minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue; MaxValue = maxValue;
@@ -57,22 +54,20 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigFile.ToText(MinValue) + " to " + ConfigFile.ToText(MaxValue);
     }
 
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected internal ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
+        protected internal ConfigEntryBase(ConfigFile file, Type type, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file; Definition = definition; SettingType = type; Description = description ?? ConfigDescription.Empty;
+            ConfigFile = file; SettingType = type; Description = description ?? ConfigDescription.Empty;
             DefaultValue = defaultValue;
         }
 
@@ -90,8 +85,8 @@ namespace BepInEx.Configuration
         T value;
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, typeof(T), defaultValue, description)
         {
             value = (T)ClampValue(defaultValue);
         }
@@ -112,12 +107,6 @@ namespace BepInEx.Configuration
         internal override void RaiseSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
     public class ConfigFile
     {
         readonly object gate = new object();
@@ -128,7 +117,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -153,7 +141,7 @@ namespace BepInEx.Configuration
             {
                 if (entries.TryGetValue(definition, out var existing))
                     return existing as ConfigEntry<T> ?? throw new ArgumentException("The setting " + definition + " is already bound with type " + existing.SettingType.Name);
-                entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+                entry = new ConfigEntry<T>(this, defaultValue, configDescription);
                 entries[definition] = entry;
                 if (orphans.TryGetValue(definition, out string text))
                 {
@@ -229,7 +217,6 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             entry.RaiseSettingChanged();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (!reloading && SaveOnConfigSet) Save();
         }
 
