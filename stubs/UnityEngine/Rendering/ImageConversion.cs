@@ -76,14 +76,14 @@ namespace UnityEngine
             return output.ToArray();
         }
 
-        // Any non-interlaced PNG of bit depth 1..16 -> RGBA8 rows bottom first.
+        // PNGs as Encode writes them (colour type 6, bit depth 8, not interlaced, filter None) -> RGBA8 rows bottom first.
         internal static bool TryDecode(byte[] data, out byte[] rgba, out int width, out int height)
         {
             rgba = null; width = height = 0;
             try
             {
                 if (data.Length < 8 || !data.AsSpan(0, 8).SequenceEqual(Signature)) return false;
-                int pos = 8, depth = 0, type = 0, interlace = 0; byte[] palette = null, alpha = null; var idat = new MemoryStream(); bool header = false;
+                int pos = 8, depth = 0, type = 0, interlace = 0; var idat = new MemoryStream(); bool header = false;
                 while (pos + 12 <= data.Length)
                 {
                     int len = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos)); string t = Encoding.ASCII.GetString(data, pos + 4, 4);
@@ -95,64 +95,24 @@ namespace UnityEngine
                         width = BinaryPrimitives.ReadInt32BigEndian(body); height = BinaryPrimitives.ReadInt32BigEndian(body.Slice(4));
                         depth = body[8]; type = body[9]; interlace = body[12]; header = true;
                     }
-                    else if (t == "PLTE") palette = body.ToArray();
-                    else if (t == "tRNS") alpha = body.ToArray();
                     else if (t == "IDAT") idat.Write(body);
                     else if (t == "IEND") break;
                     pos += 12 + len;
                 }
-                if (!header || width < 1 || height < 1 || (long)width * height > 1L << 28 || interlace != 0) return false;
-                int channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-                if (channels == 0 || (type == 3 && palette == null) || depth is not (1 or 2 or 4 or 8 or 16) || (depth < 8 && type is not (0 or 3)) || (depth == 16 && type == 3)) return false;
-                int bpp = Math.Max(1, channels * depth / 8), rowBytes = (width * channels * depth + 7) / 8;
+                if (!header || width < 1 || height < 1 || (long)width * height > 1L << 28 || depth != 8 || type != 6 || interlace != 0) return false;
+                int rowBytes = width * 4;
                 var raw = new byte[(long)(rowBytes + 1) * height];
                 idat.Position = 0;
                 using (var z = new ZLibStream(idat, CompressionMode.Decompress)) { int read = 0, n; while (read < raw.Length && (n = z.Read(raw, read, raw.Length - read)) > 0) read += n; if (read != raw.Length) return false; }
-                var prev = new byte[rowBytes]; var cur = new byte[rowBytes]; rgba = new byte[width * height * 4];
+                rgba = new byte[width * height * 4];
                 for (int y = 0; y < height; y++)
                 {
-                    int f = raw[y * (rowBytes + 1)]; Array.Copy(raw, y * (rowBytes + 1) + 1, cur, 0, rowBytes);
-                    for (int i = 0; i < rowBytes; i++)
-                    {
-                        int a = i >= bpp ? cur[i - bpp] : 0, b = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
-                        cur[i] = (byte)(cur[i] + f switch { 0 => 0, 1 => a, 2 => b, 3 => (a + b) / 2, 4 => Paeth(a, b, c), _ => throw new InvalidDataException() });
-                    }
-                    int dst = (height - 1 - y) * width * 4;
-                    for (int x = 0; x < width; x++)
-                    {
-                        int S(int k) => depth == 16 ? cur[(x * channels + k) * 2] : depth == 8 ? cur[x * channels + k] : (cur[x * depth / 8] >> (8 - depth - x * depth % 8)) & ((1 << depth) - 1);
-                        int R(int k) => depth == 16 ? cur[(x * channels + k) * 2] << 8 | cur[(x * channels + k) * 2 + 1] : S(k);
-                        byte r, g, bl, al = 255;
-                        if (type == 3)
-                        {
-                            int idx = S(0); if (idx * 3 + 2 >= palette.Length) return false;
-                            r = palette[idx * 3]; g = palette[idx * 3 + 1]; bl = palette[idx * 3 + 2]; if (alpha != null && idx < alpha.Length) al = alpha[idx];
-                        }
-                        else if (type is 0 or 4)
-                        {
-                            int v = S(0); r = g = bl = depth >= 8 ? (byte)v : (byte)(v * 255 / ((1 << depth) - 1));
-                            if (type == 4) al = (byte)S(1);
-                            else if (alpha != null && alpha.Length >= 2 && BinaryPrimitives.ReadUInt16BigEndian(alpha) == R(0)) al = 0;
-                        }
-                        else
-                        {
-                            r = (byte)S(0); g = (byte)S(1); bl = (byte)S(2);
-                            if (type == 6) al = (byte)S(3);
-                            else if (alpha != null && alpha.Length >= 6 && BinaryPrimitives.ReadUInt16BigEndian(alpha) == R(0) && BinaryPrimitives.ReadUInt16BigEndian(alpha.AsSpan(2)) == R(1) && BinaryPrimitives.ReadUInt16BigEndian(alpha.AsSpan(4)) == R(2)) al = 0;
-                        }
-                        rgba[dst + x * 4] = r; rgba[dst + x * 4 + 1] = g; rgba[dst + x * 4 + 2] = bl; rgba[dst + x * 4 + 3] = al;
-                    }
-                    (prev, cur) = (cur, prev);
+                    if (raw[y * (rowBytes + 1)] != 0) throw new InvalidDataException();
+                    Array.Copy(raw, y * (rowBytes + 1) + 1, rgba, (height - 1 - y) * rowBytes, rowBytes);
                 }
                 return true;
             }
             catch (Exception e) when (e is InvalidDataException or IOException or ArgumentException or IndexOutOfRangeException) { rgba = null; return false; }
-        }
-
-        static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
         }
     }
 }
