@@ -76,8 +76,6 @@ namespace UnityEngine
         static int Wrap(int i, int n, TextureWrapMode mode) => mode switch
         {
             TextureWrapMode.Clamp => Math.Clamp(i, 0, n - 1),
-            TextureWrapMode.Mirror => ((i % (2 * n)) + 2 * n) % (2 * n) is var m && m >= n ? 2 * n - 1 - m : ((i % (2 * n)) + 2 * n) % (2 * n),
-            TextureWrapMode.MirrorOnce => Math.Clamp(i < 0 ? -i - 1 : i, 0, n - 1),
             _ => ((i % n) + n) % n,
         };
 
