@@ -25,16 +25,6 @@ namespace Unity.Collections
 
         public bool IsCreated => m_Buffer != null;
         public int Length => m_Length;
-        public T this[int index]
-        {
-            get { Check(index); return m_Buffer[m_Offset + index]; }
-            set { Check(index); m_Buffer[m_Offset + index] = value; }
-        }
-        void Check(int index)
-        {
-            if (m_Buffer == null) throw new ObjectDisposedException("The NativeArray has been deallocated, it is not allowed to access it");
-            if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException($"Index {index} is out of range of '{m_Length}' Length.");
-        }
         internal Span<T> AsSpanInternal() => m_Buffer == null ? Span<T>.Empty : new Span<T>(m_Buffer, m_Offset, m_Length);
         public void Dispose() { m_Buffer = null; m_Length = 0; }
         public T[] ToArray() => AsSpanInternal().ToArray();
