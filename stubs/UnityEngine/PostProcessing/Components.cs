@@ -36,10 +36,9 @@ namespace UnityEngine.Rendering.PostProcessing
         public Transform volumeTrigger;
         public LayerMask volumeLayer;
         private PostProcessResources m_Resources;
-        // Rendering is not rebuilt; the flag only records that temporal history must start over.
-        private bool m_ResetHistory = true;
 
         public void Init(PostProcessResources resources) { if (resources != null) m_Resources = resources; }
-        public void ResetHistory() => m_ResetHistory = true;
+        // Rendering is not rebuilt, so there is no temporal history to start over.
+        public void ResetHistory() { }
     }
 }
