@@ -137,6 +137,12 @@ namespace RepoReplay
         private float pendingStart = -1f;
         private void Awake()
         {
+            // Checked before anything is set up, and the component is disabled before it throws
+            // out of Awake, so an isolated test run with the normal persistent-data path never
+            // gets to run tests.
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "--repo-replay-isolated") >= 0 &&
+                Application.persistentDataPath.IndexOf("test-userdata-0.2", StringComparison.Ordinal) < 0)
+            { enabled = false; throw new InvalidOperationException("Refusing isolated tests without the isolated persistent-data path."); }
             // The cast to long comes before multiplying: 16384 MB * 1048576 = 17,179,869,184
             // bytes, which would overflow int.
             Instance = this; ReplayResources.Configure((long)SystemInfo.systemMemorySize * 1024L * 1024L);
@@ -194,11 +200,6 @@ namespace RepoReplay
             visualTestRequested = Array.IndexOf(Environment.GetCommandLineArgs(), "--repo-replay-visualtest") >= 0;
             audioTestRequested = Array.IndexOf(Environment.GetCommandLineArgs(), "--repo-replay-audiotest") >= 0;
             reopenTestRequested = Array.IndexOf(Environment.GetCommandLineArgs(), "--repo-replay-reopentest") >= 0;
-            // Throws out of Awake, so an isolated test run with the normal persistent-data path
-            // never gets to run tests.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "--repo-replay-isolated") >= 0 &&
-                Application.persistentDataPath.IndexOf("test-userdata-0.2", StringComparison.Ordinal) < 0)
-                throw new InvalidOperationException("Refusing isolated tests without the isolated persistent-data path.");
             Logger.LogInfo("Ralsanor's Replay 0.4.1 loaded; Unity=" + Application.unityVersion + " game=" + Application.version + " folder=" + ReplayDirectory);
         }
         /// <summary>
