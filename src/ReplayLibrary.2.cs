@@ -130,6 +130,8 @@ internal static class ReplayLibrary
                 throw new IOException("Restore would overwrite an existing recording file: " + file.Name);
 
         var restored = new List<ReplayBundleFile>();
+        string manifest = Path.Combine(fresh.DirectoryPath, Manifest);
+        byte[] manifestBytes = null;
         try
         {
             foreach (ReplayBundleFile file in fresh.Files.OrderBy(x => x.Name == fresh.Name ? 1 : 0))
@@ -139,8 +141,10 @@ internal static class ReplayLibrary
                 restored.Add(file);
             }
             // The manifest is deleted only after every file is back. Directory.Delete then throws
-            // if anything else remains, and the catch returns the files to the trash folder.
-            File.Delete(Path.Combine(fresh.DirectoryPath, Manifest));
+            // if anything else remains, and the catch returns the files and the manifest to the
+            // trash folder.
+            manifestBytes = File.ReadAllBytes(manifest);
+            File.Delete(manifest);
             Directory.Delete(fresh.DirectoryPath);
         }
         catch
@@ -151,6 +155,8 @@ internal static class ReplayLibrary
                 if (File.Exists(current) && !File.Exists(file.FullPath))
                     try { File.Move(current, file.FullPath); } catch { }
             }
+            if (manifestBytes != null && !File.Exists(manifest))
+                try { File.WriteAllBytes(manifest, manifestBytes); } catch { }
             throw;
         }
     }

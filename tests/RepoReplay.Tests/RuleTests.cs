@@ -79,6 +79,18 @@ public class LibraryRuleTests
         File.WriteAllText(path + ".targets", "clash");
         var clash = Assert.Throws<IOException>(() => ReplayLibrary.Restore(root, entry));
         Assert.StartsWith("Restore would overwrite an existing recording file: ", clash.Message);
+
+        // A trash folder that cannot be removed (its parent made immutable) fails the restore's last
+        // step: the files and the manifest go back, so the entry lists and restores once it is free.
+        File.Delete(path + ".targets");
+        string trash = Path.Combine(root, ".ReplayTrash");
+        void Chattr(string flag) { using var chattr = System.Diagnostics.Process.Start("chattr", new[] { flag, trash }); chattr.WaitForExit(); Assert.Equal(0, chattr.ExitCode); }
+        Chattr("+i");
+        try { Assert.ThrowsAny<Exception>(() => ReplayLibrary.Restore(root, entry)); }
+        finally { Chattr("-i"); }
+        Assert.False(File.Exists(path));
+        ReplayLibrary.Restore(root, Assert.Single(ReplayLibrary.Trash(root)));
+        Assert.Equal(4, ReplayLibrary.Inspect(root, path).FileCount);
     }
 
     [Fact]
