@@ -292,7 +292,7 @@ namespace RepoReplay
             long effectsStarted = Stopwatch.GetTimestamp();
             owner.Effects.TickRecording(RecordingTime);
             // The first issue found wins, checked in this order: effects, spatial audio, voice.
-            string mediaIssue = owner.Effects.RecordingIssue ?? owner.SpatialAudio.RecordingIssue ?? owner.Voice.RecordingIssue;
+            string mediaIssue = owner.Effects.RecordingIssue ?? owner.SpatialAudio?.RecordingIssue ?? owner.Voice?.RecordingIssue;
             if (mediaIssue != null)
             {
                 mediaWarning = "Recording stopped: " + mediaIssue;
@@ -349,7 +349,7 @@ namespace RepoReplay
                 try { targetMap.Save(path); } catch (Exception failure) { owner.LogInfo("Target metadata unavailable: " + failure.Message); }
                 long nativeStarted = Stopwatch.GetTimestamp();
                 var visualTask = closingVisuals.CompleteAsync();
-                owner.LogInfo("RECORDING MEDIA audio=" + owner.SpatialAudio.Status + "; voices=" + owner.Voice.Status + "; effects=" + owner.Effects.Status);
+                owner.LogInfo("RECORDING MEDIA audio=" + owner.SpatialAudio?.Status + "; voices=" + owner.Voice?.Status + "; effects=" + owner.Effects.Status);
                 owner.LogInfo("FINALIZE nativeFlushMs=" + ((Stopwatch.GetTimestamp() - nativeStarted) * 1000.0 / Stopwatch.Frequency).ToString("F1"));
                 // The replay file is completed only after the visual archive has finished.
                 var finalization = System.Threading.Tasks.Task.Run(async () => { await visualTask.ConfigureAwait(false); closingWriter.Complete(); });
@@ -357,7 +357,7 @@ namespace RepoReplay
                 // Stop.
                 finalizations.Add(new Finalization { Task = finalization, Visuals = closingVisuals, Writer = closingWriter, Path = path, Warning = mediaWarning });
                 owner.Status = "Finalizing " + Path.GetFileName(path);
-                owner.LogInfo("RECORDING METRICS frames=" + ticks + " entities=" + tracked.Count + " sampleAvgMs=" + (sampleMs / Math.Max(1, sampleCount)).ToString("F3") + " sampleMaxMs=" + maximumSampleMs.ToString("F3") + " maxGap=" + maximumGap.ToString("F3") + " effectsAssetAvgMs=" + (pumpMs / Math.Max(1, pumpCount)).ToString("F3") + " effectsAssetMaxMs=" + maximumPumpMs.ToString("F3") + " discoverMaxMs=" + maximumDiscoveryMs.ToString("F3") + " fxMaxMs=" + maximumEffectsMs.ToString("F3") + " assetMaxMs=" + maximumAssetsMs.ToString("F3") + " audioMaxMs=" + owner.SpatialAudio.MaxRecordingTickMilliseconds.ToString("F3") + " dropped=" + closingWriter.DroppedFrames);
+                owner.LogInfo("RECORDING METRICS frames=" + ticks + " entities=" + tracked.Count + " sampleAvgMs=" + (sampleMs / Math.Max(1, sampleCount)).ToString("F3") + " sampleMaxMs=" + maximumSampleMs.ToString("F3") + " maxGap=" + maximumGap.ToString("F3") + " effectsAssetAvgMs=" + (pumpMs / Math.Max(1, pumpCount)).ToString("F3") + " effectsAssetMaxMs=" + maximumPumpMs.ToString("F3") + " discoverMaxMs=" + maximumDiscoveryMs.ToString("F3") + " fxMaxMs=" + maximumEffectsMs.ToString("F3") + " assetMaxMs=" + maximumAssetsMs.ToString("F3") + " audioMaxMs=" + owner.SpatialAudio?.MaxRecordingTickMilliseconds.ToString("F3") + " dropped=" + closingWriter.DroppedFrames);
             }
             catch (Exception failure)
             {

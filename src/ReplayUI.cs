@@ -347,7 +347,7 @@ namespace RepoReplay
             if (Button(R(panel.xMax - 24f * scale - recordWidth, y, recordWidth, 28f * scale), (recording ? "STOP [" : owner.RecordingArmed ? "CANCEL [" : "RECORD [") + Key(ReplayAction.Record) + "]", recording)) Run(owner.ToggleRecording);
             y += 35f * scale;
             if (Button(R(x, y, 150f * scale, 26f * scale), owner.MicrophoneEnabled ? "MIC / ON" : "MIC / OFF", owner.MicrophoneEnabled)) owner.MicrophoneEnabled = !owner.MicrophoneEnabled;
-            Text(R(x + 164f * scale, y, innerWidth - 164f * scale, 26f * scale), recording ? Status(owner.Voice.Status, 95) : "INDEPENDENT MIC / INCLUDES SOLO / IGNORES GAME PTT", small, HudTheme.Muted);
+            Text(R(x + 164f * scale, y, innerWidth - 164f * scale, 26f * scale), recording ? Status(owner.Voice?.Status, 95) : "INDEPENDENT MIC / INCLUDES SOLO / IGNORES GAME PTT", small, HudTheme.Muted);
             y += 35f*scale;
             HudTheme.Fill(R(x, y, innerWidth, 1f), HudTheme.Edge);
             y += 12f*scale;
