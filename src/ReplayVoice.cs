@@ -219,7 +219,7 @@ public sealed class ReplayVoice : MonoBehaviour {
             player = new Player { Key = key, Name = Read(avatar, "playerName") as string ?? avatar.name, Root = avatar.transform,
                Avatar = avatar, Anchor = MovingAnchor(avatar, avatar.transform), Local = IsLocal(avatar) };
             players.Add(key, player);
-         } player.Avatar = avatar; player.Local |= IsLocal(avatar); player.Anchor = MovingAnchor(avatar, player.Root ?? avatar.transform);
+         } player.Avatar = avatar; player.Local |= IsLocal(avatar); player.Anchor = MovingAnchor(avatar, player.Root != null ? player.Root : avatar.transform);
          // The local player gets no remote track. Its voice comes from the microphone path.
          if (player.Local) { localTrack.Player = player; localTrack.Key = key; localTrack.Name = player.Name; localTrack.Native = voice;
             localTrack.RecordAnchor = Read(voice, "audioSource") is AudioSource output ? output.transform : null;
