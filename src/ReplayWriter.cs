@@ -68,8 +68,10 @@ namespace RepoReplay
             // The trailer stores the frame count, entity count and last time. Writer and gzip are
             // disposed first so all compressed bytes reach the file before the envelope is
             // committed.
-            writer.Write((byte)255); writer.Write(frames); writer.Write(nodeCounts.Count); writer.Write(lastTime); writer.Flush(); writer.Dispose(); gzip.Dispose();
-            ReplayFile.CommitEnvelope(file); file.Flush(true); file.Dispose(); disposed = true; File.Move(partial, destination);
+            // A failed write or flush marks the writer faulted, so a retry cannot publish it.
+            try { writer.Write((byte)255); writer.Write(frames); writer.Write(nodeCounts.Count); writer.Write(lastTime); writer.Flush(); writer.Dispose(); gzip.Dispose();
+            ReplayFile.CommitEnvelope(file); file.Flush(true); } catch { writeFaulted = true; throw; }
+            file.Dispose(); disposed = true; File.Move(partial, destination);
         }
 
         private void EnsureOpen() { if (disposed) throw new ObjectDisposedException("ReplayWriter"); }
