@@ -180,6 +180,7 @@ namespace RepoReplay
 
                 // The screenshot is written at the end of a later frame, so the run waits up to
                 // four frames and then reports it as pending instead of failing.
+                File.Delete(test.Screenshot);
                 ScreenCapture.CaptureScreenshot(test.Screenshot);
                 for (var waitFrame = 0; waitFrame < 4; waitFrame++)
                 {
@@ -287,9 +288,9 @@ namespace RepoReplay
         private static void AssertHidden(TestCase test)
         {
             foreach (var item in test.Renderers)
-                Require(item.Key == null || !item.Key.enabled, "Native cursor renderer remained visible: " + item.Key?.name);
+                Require(item.Key == null || !item.Key.enabled, "Native cursor renderer remained visible: " + (item.Key != null ? item.Key.name : null));
             foreach (var item in test.Graphics)
-                Require(item.Key == null || !item.Key.enabled, "Native cursor Graphic/Canvas remained visible: " + item.Key?.name);
+                Require(item.Key == null || !item.Key.enabled, "Native cursor Graphic/Canvas remained visible: " + (item.Key != null ? item.Key.name : null));
             // The gate may hide more visuals than this test found, but never fewer.
             Require(test.Gate.HiddenNativeCursorRendererCount >= test.Renderers.Count + test.Graphics.Count,
                 "Gate did not register every native cursor visual");

@@ -67,9 +67,10 @@ namespace RepoReplay
         public void Clear() { throw new NotSupportedException(); }
         public bool Contains(ReplayFrame f) { return IndexOf(f) >= 0; }
         /// <summary>
-        /// Uses reference equality, so only a frame still held in the window can be found.
+        /// Uses reference equality, so only a frame still held in the window can be found. Only the
+        /// window is searched, so nothing is decompressed or evicted.
         /// </summary>
-        public int IndexOf(ReplayFrame f) { for (int i = 0; i < Count; i++) if (ReferenceEquals(this[i], f)) return i; return -1; }
+        public int IndexOf(ReplayFrame f) { foreach (KeyValuePair<int, ReplayFrame> held in window) if (ReferenceEquals(held.Value, f)) return held.Key; return -1; }
         public void CopyTo(ReplayFrame[] array, int index) { foreach (ReplayFrame f in this) array[index++] = f; }
         public void Insert(int i, ReplayFrame f) { throw new NotSupportedException(); }
         public bool Remove(ReplayFrame f) { throw new NotSupportedException(); }

@@ -41,16 +41,21 @@ internal sealed class ReplayTargetMap
     {
         string path = replay + ".targets";
         // CreateNew fails if a .partial is left over, and File.Move fails if the final file
-        // exists, so readers only ever see a complete file.
-        using (FileStream output = new FileStream(path + ".partial", FileMode.CreateNew, FileAccess.Write))
-        using (BinaryWriter writer = new BinaryWriter(output))
+        // exists, so readers only ever see a complete file. A failed save deletes its .partial,
+        // so the next save can start again.
+        try
         {
-            writer.Write(0x31544752); writer.Write(entries.Count);
-            foreach (Entry entry in entries.Values)
-            { writer.Write(entry.Id); writer.Write(entry.Key ?? ""); writer.Write(entry.Name ?? ""); writer.Write(entry.Anchor ?? ""); }
-            writer.Write(0x45475452);
+            using (FileStream output = new FileStream(path + ".partial", FileMode.CreateNew, FileAccess.Write))
+            using (BinaryWriter writer = new BinaryWriter(output))
+            {
+                writer.Write(0x31544752); writer.Write(entries.Count);
+                foreach (Entry entry in entries.Values)
+                { writer.Write(entry.Id); writer.Write(entry.Key ?? ""); writer.Write(entry.Name ?? ""); writer.Write(entry.Anchor ?? ""); }
+                writer.Write(0x45475452);
+            }
+            File.Move(path + ".partial", path);
         }
-        File.Move(path + ".partial", path);
+        catch { File.Delete(path + ".partial"); throw; }
     }
 
     internal static Dictionary<int, Entry> Read(string replay, bool? knownExists = null)

@@ -216,16 +216,19 @@ public sealed class SpatialProbeMeter : MonoBehaviour
     private long callbacks;
     private double squares;
     private long samples;
+    // The audio callback's read-modify-write and the main thread's resets take this lock, so a
+    // reset is never overwritten with levels from before it.
+    private readonly object gate=new object();
     internal float Peak=>System.Threading.Volatile.Read(ref peak);
     internal long Callbacks=>System.Threading.Interlocked.Read(ref callbacks);
     /// <summary>
     /// Returns 0 before any samples arrive.
     /// </summary>
     internal double Rms{get{long n=System.Threading.Interlocked.Read(ref samples);return n<=0?0:Math.Sqrt(System.Threading.Volatile.Read(ref squares)/n);}}
-    internal void ResetPeak()=>System.Threading.Volatile.Write(ref peak,0);
+    internal void ResetPeak(){lock(gate)System.Threading.Volatile.Write(ref peak,0);}
     internal void ResetLevels()
     {
-        ResetPeak();System.Threading.Interlocked.Exchange(ref samples,0);System.Threading.Volatile.Write(ref squares,0);
+        lock(gate){ResetPeak();System.Threading.Interlocked.Exchange(ref samples,0);System.Threading.Volatile.Write(ref squares,0);}
     }
     private void OnAudioFilterRead(float[] samples,int channels)
     {
@@ -234,9 +237,12 @@ public sealed class SpatialProbeMeter : MonoBehaviour
         // The buffer is interleaved across channels, so peak and RMS cover every channel sample
         // together.
         for(int i=0;i<samples.Length;i++){float value=samples[i];local=Math.Max(local,Math.Abs(value));total+=value*(double)value;}
-        System.Threading.Volatile.Write(ref peak,Math.Max(peak,local));
-        System.Threading.Volatile.Write(ref squares,squares+total);
-        System.Threading.Interlocked.Add(ref this.samples,samples.Length);
+        lock(gate)
+        {
+            System.Threading.Volatile.Write(ref peak,Math.Max(peak,local));
+            System.Threading.Volatile.Write(ref squares,squares+total);
+            System.Threading.Interlocked.Add(ref this.samples,samples.Length);
+        }
     }
 }
 #pragma warning restore CS0618
