@@ -32,36 +32,36 @@ namespace RepoReplay
             LastFrame = index;
             LastTime = time;
             LastPose = state;
-            for (int index2 = 0; index2 < state.Nodes.Count && index2 < First.Length; index2++)
+            for (int nodeIndex = 0; nodeIndex < state.Nodes.Count && nodeIndex < First.Length; nodeIndex++)
             {
-                NodeState node = state.Nodes[index2];
+                NodeState node = state.Nodes[nodeIndex];
                 if (!node.Active) continue;
                 // A node's reference pose is its own first active sighting, which may come after
                 // the entity's first frame.
-                if (First[index2] == null)
+                if (First[nodeIndex] == null)
                 {
-                    First[index2] = node;
+                    First[nodeIndex] = node;
                     continue;
                 }
-                NodeState first = First[index2];
+                NodeState first = First[nodeIndex];
                 float dx = node.Position.X - first.Position.X;
                 float dy = node.Position.Y - first.Position.Y;
                 float dz = node.Position.Z - first.Position.Z;
                 // Travel keeps the largest squared distance from the first position: moving by (3,
                 // 4, 0) stores 25.
-                Travel[index2] = Math.Max(
-                    Travel[index2], dx * dx + dy * dy + dz * dz);
+                Travel[nodeIndex] = Math.Max(
+                    Travel[nodeIndex], dx * dx + dy * dy + dz * dz);
                 // Turn stops updating once it reaches 0.01, so above that it is only a threshold.
                 // For unit quaternions, 0.01 is about a 16 degree turn.
-                if (Turn[index2] < 0.01f)
+                if (Turn[nodeIndex] < 0.01f)
                 {
                     Quat r0 = first.Rotation;
                     Quat r1 = node.Rotation;
                     // Abs makes q and -q, which are the same rotation, count as no turn.
                     float dot = Math.Abs(
                         r0.X * r1.X + r0.Y * r1.Y + r0.Z * r1.Z + r0.W * r1.W);
-                    Turn[index2] = Math.Max(
-                        Turn[index2], 1f - Math.Min(1f, dot));
+                    Turn[nodeIndex] = Math.Max(
+                        Turn[nodeIndex], 1f - Math.Min(1f, dot));
                 }
             }
         }
