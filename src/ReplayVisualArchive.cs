@@ -448,8 +448,8 @@ internal sealed class ReplayVisualArchive : IDisposable
         int total = checked(indices.count * indices.stride);
         // An index is 4 bytes for UInt32 and 2 bytes otherwise. A 300-byte UInt16 buffer therefore
         // holds 150 indices.
-        int index_size = asset.IndexFormat == (int)IndexFormat.UInt32 ? 4 : 2;
-        if (total > 256 * 1024 * 1024 || total % index_size != 0)
+        int indexSize = asset.IndexFormat == (int)IndexFormat.UInt32 ? 4 : 2;
+        if (total > 256 * 1024 * 1024 || total % indexSize != 0)
             throw Bad("Invalid or excessive source index buffer: " + asset.Name);
         AddBytes(total);
         asset.Indices = new byte[total];
@@ -459,7 +459,7 @@ internal sealed class ReplayVisualArchive : IDisposable
             var value = source.GetSubMesh(i);
             // Each submesh range must fit inside the index buffer measured in indices, not bytes.
             if (value.indexStart < 0 || value.indexCount < 0 ||
-                (long)value.indexStart + value.indexCount > total / index_size)
+                (long)value.indexStart + value.indexCount > total / indexSize)
                 throw Bad("Source submesh exceeds its index buffer: " + asset.Name);
             asset.Submeshes[i] = value;
         }
@@ -900,8 +900,8 @@ internal sealed class ReplayVisualArchive : IDisposable
                     archive.MissingAssets = Count(data, 1000000);
                     archive.lighting = ReadLighting(data, archiveVersion);
                     archive.environment = ReadBlueprint(data, ref archive.totalNodes, archiveVersion);
-                    int entityCount = Count(data, int.MaxValue);
-                    for (int i = 0; i < entityCount; i++)
+                    int count = Count(data, int.MaxValue);
+                    for (int i = 0; i < count; i++)
                     {
                         ReplayLoadContext.Check();
                         // Progress is measured on the compressed file position, which is the only
@@ -910,21 +910,21 @@ internal sealed class ReplayVisualArchive : IDisposable
                         int id = data.ReadInt32(); if (id <= 0 || archive.entities.ContainsKey(id)) throw Bad("Duplicate visual entity ID.");
                         archive.entities[id] = ReadBlueprint(data, ref archive.totalNodes, archiveVersion);
                     }
-                    entityCount = Count(data, int.MaxValue);
-                    for (int i = 0; i < entityCount; i++)
+                    count = Count(data, int.MaxValue);
+                    for (int i = 0; i < count; i++)
                     {
                         ReplayLoadContext.Check();
                         ReplayLoadContext.Current?.Report((float)input.Position / input.Length);
                         archive.meshes.Add(ReadMesh(data, archiveVersion));
                     }
-                    entityCount = Count(data, int.MaxValue);
-                    for (int i = 0; i < entityCount; i++)
+                    count = Count(data, int.MaxValue);
+                    for (int i = 0; i < count; i++)
                     {
                         ReplayLoadContext.Check();
                         archive.materials.Add(ReadMaterial(data));
                     }
-                    entityCount = Count(data, int.MaxValue);
-                    for (int i = 0; i < entityCount; i++)
+                    count = Count(data, int.MaxValue);
+                    for (int i = 0; i < count; i++)
                     {
                         ReplayLoadContext.Check();
                         archive.textures.Add(new TextureAsset {
