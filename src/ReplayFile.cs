@@ -77,10 +77,10 @@ public static class ReplayFile
         var segments = path.Split('/');
         if (segments.Length > 64) throw Bad("Node path exceeds maximum hierarchy depth.");
         string prefix = string.Empty;
-        foreach (var text in segments) {
-            if (text.Length == 0 || text.Length > 4 || (text.Length > 1 && text[0] == '0')) throw Bad("Node path is not a canonical sibling index.");
+        foreach (var segment in segments) {
+            if (segment.Length == 0 || segment.Length > 4 || (segment.Length > 1 && segment[0] == '0')) throw Bad("Node path is not a canonical sibling index.");
             var index = 0;
-            foreach (var c in text) {
+            foreach (var c in segment) {
                 if (c is < '0' or > '9') throw Bad("Node path contains a nonnumeric segment.");
                 index = index * 10 + c - '0';
             }
@@ -88,7 +88,7 @@ public static class ReplayFile
             if (!declared.Contains(prefix)) throw Bad("A node's ancestors must be declared first.");
             var parentPrefix = prefix.Length == 0 ? string.Empty : prefix + "/";
             if (index > 0 && !declared.Contains(parentPrefix + (index - 1).ToString(System.Globalization.CultureInfo.InvariantCulture))) throw Bad("Node sibling indices must be contiguous.");
-            prefix = parentPrefix + text;
+            prefix = parentPrefix + segment;
         }
     }
     internal static void ValidateFrame(ReplayFrame frame, Dictionary<int, int> counts, float previous) { if (frame == null || frame.States == null || frame.States.Count > int.MaxValue) throw Bad("Invalid frame."); ValidateTime(frame.Time, previous); var seen = new HashSet<int>();
