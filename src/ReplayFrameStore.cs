@@ -16,9 +16,9 @@ namespace RepoReplay
         private readonly List<long> offsets = new List<long>(); private readonly List<float> times = new List<float>();
         private readonly Dictionary<int, ReplayFrame> window = new Dictionary<int, ReplayFrame>();
         private readonly string path;
-        public ReplayFrameStore(Dictionary<int, int> entityCounts)
+        public ReplayFrameStore(Dictionary<int, int> nodeCounts)
         {
-            counts = entityCounts;
+            counts = nodeCounts;
             path = Path.Combine(Path.GetTempPath(), "EvdeBex-motion-" + Guid.NewGuid().ToString("N") + ".tmp");
             // Each store gets its own uniquely named file, and DeleteOnClose removes it when the
             // stream is disposed or finalized.
