@@ -701,8 +701,8 @@ internal sealed class ReplayVisualArchive : IDisposable
         var image = ReplayTextureBudget.Plan(source.width, source.height, atlas,
             textures.Count, capturedTexturePixels, textures.Count + 1,
             capturedTexturePixels + Math.Max(4096L, ReplayResources.AvailableMemory / 32),
-            Plugin.Instance?.CaptureQuality.SurfaceSize ?? 512,
-            Plugin.Instance?.CaptureQuality.AtlasSize ?? 2048);
+            Plugin.Instance?.CaptureQuality.SurfaceSize ?? ReplayTextureBudget.SurfaceDimension,
+            Plugin.Instance?.CaptureQuality.AtlasSize ?? ReplayTextureBudget.AtlasDimension);
         int width = image.Width, height = image.Height;
         // Planned pixels are counted now, before the readback runs, so later textures in the same
         // capture see the reduced budget.
@@ -888,7 +888,7 @@ internal sealed class ReplayVisualArchive : IDisposable
                     archiveVersion = header.ReadInt32();
                     // Versions 1 to 3 are accepted. Fields added in later versions are read only
                     // when the file's version has them, and otherwise keep their defaults.
-                    if (!magic || archiveVersion < 1 || archiveVersion > 3 || header.ReadInt64() != input.Length)
+                    if (!magic || archiveVersion < 1 || archiveVersion > Version || header.ReadInt64() != input.Length)
                         throw new InvalidDataException("Invalid visual archive header or length.");
                 }
                 using (var gzip = new GZipStream(input, CompressionMode.Decompress, true))

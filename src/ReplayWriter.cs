@@ -56,7 +56,7 @@ namespace RepoReplay
             ReplayResources.EnsureMemory(0L); ReplayFile.ValidateFrame(frame, nodeCounts, lastTime); long addition = ReplayFile.CountChangedSamples(frame, previousStates);
             // This compares against the remaining room instead of adding, so samples plus addition
             // cannot overflow.
-            if (addition > 4611686018427387903L - samples) throw new ReplayLimitException("Recording reached replay memory budget; finish this segment and start a new recording.");
+            if (addition > ReplayFile.MaxNodeSamples - samples) throw new ReplayLimitException("Recording reached replay memory budget; finish this segment and start a new recording.");
             // The counters and lastTime advance only after the frame is fully written.
             try { writer.Write((byte)3); ReplayFile.WriteFrame(writer, frame, previousStates); samples += addition; frames++; lastTime = frame.Time; }
             catch { writeFaulted = true; throw; }
