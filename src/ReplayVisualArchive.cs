@@ -636,7 +636,7 @@ internal sealed class ReplayVisualArchive : IDisposable
                             : (Vector4)properties.GetColor(id); break;
                     case ShaderPropertyType.Vector:
                         p.Value = properties == null ? source.GetVector(name)
-                            : (Vector4)properties.GetVector(id); break;
+                            : properties.GetVector(id); break;
                     case ShaderPropertyType.Texture:
                         p.Texture = CaptureTexture(properties == null ? source.GetTexture(name)
                             : properties.GetTexture(id));
