@@ -457,9 +457,9 @@ public sealed class ReplayPlayer(Plugin plugin)
         foreach (var behaviour in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             if (behaviour == owner || !behaviour.enabled) continue;
-            var ns = behaviour.GetType().FullName ?? "";
+            var typeName = behaviour.GetType().FullName ?? "";
             if (behaviour.gameObject.scene != previousScene &&
-                !ns.StartsWith("UnityEngine.EventSystems.", StringComparison.Ordinal) &&
+                !typeName.StartsWith("UnityEngine.EventSystems.", StringComparison.Ordinal) &&
                 !behaviour.GetType().Name.StartsWith("Menu", StringComparison.Ordinal))
                 continue;
             hidden.Add(behaviour);
@@ -741,7 +741,7 @@ public sealed class ReplayPlayer(Plugin plugin)
                 }
                 if (best >= 0) anchor = ghost.Nodes[best];
             }
-            var player = definition.Kind == EntityKind.Player ? owner.Voice.RecordedPlayerKey(definition.Id) : null;
+            var playerKey = definition.Kind == EntityKind.Player ? owner.Voice.RecordedPlayerKey(definition.Id) : null;
             var name = target?.Name;
             if (string.IsNullOrWhiteSpace(name) && definition.Kind == EntityKind.Player)
                 name = owner.Voice.RecordedPlayerName(definition.Id);
@@ -751,7 +751,7 @@ public sealed class ReplayPlayer(Plugin plugin)
             // Key precedence is the mapped key, then the shared solo-player key, then the recorded
             // player key, then the entity ID.
             if (string.IsNullOrWhiteSpace(key)) key = definition.Kind == EntityKind.Player && singlePlayer ? "player:solo" :
-                definition.Kind == EntityKind.Player && !string.IsNullOrWhiteSpace(player) ? "player:" + player : "entity:" + definition.Id;
+                definition.Kind == EntityKind.Player && !string.IsNullOrWhiteSpace(playerKey) ? "player:" + playerKey : "entity:" + definition.Id;
             // An anchor outside the node list, such as the ghost root, falls back to index 0,
             // which is the root position.
             var anchorIndex = Array.IndexOf(ghost.Nodes, anchor);
@@ -886,9 +886,9 @@ public sealed class ReplayPlayer(Plugin plugin)
     {
         if (recording == null || recording.Frames.Count == 0) return;
         Time = Mathf.Clamp(time, 0, Duration);
-        var previous = recording.Frames;
+        var frames = recording.Frames;
         var index = 0;
-        var hi = previous.Count - 1;
+        var hi = frames.Count - 1;
         while (index < hi)
         {
             // The upper midpoint makes index = mid always move forward. The loop ends on the last
@@ -897,8 +897,8 @@ public sealed class ReplayPlayer(Plugin plugin)
             if (recording.FrameTime(mid) <= Time) index = mid;
             else hi = mid - 1;
         }
-        var left = previous[index];
-        var right = previous[Math.Min(index + 1, previous.Count - 1)];
+        var left = frames[index];
+        var right = frames[Math.Min(index + 1, frames.Count - 1)];
         // Equal frame times, as at the last frame, give a span of 0 and hold the left pose.
         var span = right.Time > left.Time ? Mathf.Clamp01((Time - left.Time) / (right.Time - left.Time)) : 0;
         var next = nextStates;
