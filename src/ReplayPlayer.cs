@@ -516,11 +516,9 @@ public sealed class ReplayPlayer(Plugin plugin)
                 if ((n & 63) == 63 && slice.Expired) { yield return null; slice.Reset(); }
             }
             ghosts[entity.Id] = new Ghost { Root = visual, Nodes = targets };
-            var start = .75f;
-            var span = .16f;
             // Entity building fills 0.75 to 0.91; the 4th of 10 entities reports 0.75 + 0.16 × 4 /
             // 10 = 0.814.
-            SetLoadProgress(start + span * ++builtEntities / Math.Max(1, loaded.Entities.Count));
+            SetLoadProgress(.75f + .16f * ++builtEntities / Math.Max(1, loaded.Entities.Count));
             yield return null;
         }
 
@@ -802,9 +800,7 @@ public sealed class ReplayPlayer(Plugin plugin)
             // Later entities with the same key append their segments to this target.
             groups[key] = group;
             group.Segments.Add(segment);
-            var start = .97f;
-            var span = .02f;
-            SetLoadProgress(start + span * ++indexed / Math.Max(1, recording.Entities.Count));
+            SetLoadProgress(.97f + .02f * ++indexed / Math.Max(1, recording.Entities.Count));
             yield return null;
         }
         followTargets.Sort((a, b) =>
