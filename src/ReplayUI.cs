@@ -139,7 +139,7 @@ namespace RepoReplay
                 {
                     hud.Prepare();
                     int previousDepth = GUI.depth;
-                    GUI.depth = -10000;
+                    GUI.depth = ReplayInputGate.OverlayDepth;
                     Rect indicator = new Rect(18f, 18f, 250f, 30f);
                     HudTheme.Fill(indicator, HudTheme.Panel);
                     hud.Label(indicator, "  REC / MIC " +
@@ -157,7 +157,7 @@ namespace RepoReplay
             Color previousColor = GUI.color;
             int depth = GUI.depth;
             GUI.color = Color.white;
-            GUI.depth = -10000;
+            GUI.depth = ReplayInputGate.OverlayDepth;
             try
             {
                 bool timeline = owner.Player != null && owner.Player.IsActive;
@@ -290,7 +290,7 @@ namespace RepoReplay
             int depth = GUI.depth;
             Color color = GUI.color;
             bool enabled = GUI.enabled;
-            GUI.depth = -10000;
+            GUI.depth = ReplayInputGate.OverlayDepth;
             GUI.color = Color.white;
             // Enabled is forced on so CANCEL stays clickable whatever state the caller left.
             // Depth, color and enabled are restored in the finally.
@@ -608,7 +608,7 @@ namespace RepoReplay
                 owner.MouthSensitivity = Mathf.Round(nextMouth * 100f) * 0.01f;
                 Text(R(valueX, rowY+128f*scale, 76f*scale, 26f*scale), owner.MouthSensitivity <= 0f ? "OFF" : owner.MouthSensitivity.ToString("0.00") + "X", small, HudTheme.Green);
                 if (Button(R(valueX + 86f * scale,rowY+128f*scale,100f*scale,26f*scale),"DEFAULT"))
-                    owner.MouthSensitivity = .3f;
+                    owner.MouthSensitivity = ReplayMouth.DefaultSensitivity;
                 Text(R(x, rowY+162f*scale, innerWidth, 25f*scale), audioHelp, small, recorded == null || !recorded.HasAudio ? HudTheme.Amber : HudTheme.Muted);
                 y += 209f*scale;
             }
