@@ -149,10 +149,10 @@ internal sealed class ReplayPcmArchive : IDisposable
             }
             samples = converted; n = outputFrames * sink.Channels; channels = sink.Channels; rate = sink.Rate;
         }
-        int frames2 = n / channels;
+        int blockFrames = n / channels;
         // The block's start frame on the real timeline: a block of 1024 frames ending 2 s after
         // origin at 48000 Hz starts at frame 94976.
-        long ideal = Math.Max(0L, (long)Math.Round((double)(end - origin) / Stopwatch.Frequency * rate) - frames2);
+        long ideal = Math.Max(0L, (long)Math.Round((double)(end - origin) / Stopwatch.Frequency * rate) - blockFrames);
         if (sink.Stream == null)
         {
             // The first block fixes the rate, the channels and the base frame, so the file starts
@@ -165,14 +165,14 @@ internal sealed class ReplayPcmArchive : IDisposable
         if (rate != sink.Rate || channels != sink.Channels) { Interlocked.Increment(ref sink.Dropped); return; }
         long target = Math.Max(0L, ideal - sink.BaseFrame);
         ReplayResources.CheckDisk(sink.Path);
-        long stale = Math.Min(frames2, Math.Max(0L, sink.LengthFrames - target));
+        long stale = Math.Min(blockFrames, Math.Max(0L, sink.LengthFrames - target));
         if (!sink.MixOverlaps && stale > 0)
         {
             // Overlaps up to 2 ms (96 frames at 48000 Hz) count as jitter and are appended. Beyond
             // that, a fully stale block is dropped and a partly stale one writes only its new
             // tail.
             if (stale <= rate / 500) { target = sink.LengthFrames; stale = 0; }
-            else if (stale >= frames2) return;
+            else if (stale >= blockFrames) return;
         }
         long targetOffset = checked(HeaderBytes + target * channels * 2L);
         // Gaps are filled with zeros, so pauses stay silent on the timeline.
@@ -201,13 +201,13 @@ internal sealed class ReplayPcmArchive : IDisposable
             if (i < overlap) value += (short)(previous[i * 2] | previous[i * 2 + 1] << 8) / 32768f;
             peak = Math.Max(peak, Math.Abs(value));
             // Peak is taken before clamping. Output is clamped to -1..1 and scaled by 32767.
-            int integer = (int)Math.Round(Math.Max(-1f, Math.Min(1f, value)) * 32767f);
-            int boundary = ((i - start) * 2); bytes[boundary] = (byte)integer; bytes[boundary + 1] = unchecked((byte)(integer >> 8));
+            int pcm = (int)Math.Round(Math.Max(-1f, Math.Min(1f, value)) * 32767f);
+            int byteIndex = ((i - start) * 2); bytes[byteIndex] = (byte)pcm; bytes[byteIndex + 1] = unchecked((byte)(pcm >> 8));
         }
         sink.Stream.Position = targetOffset + start * 2L; sink.Stream.Write(bytes, 0, (n - start) * 2);
         // Length only grows, so writes into earlier ranges never shorten it.
-        sink.LengthFrames = Math.Max(sink.LengthFrames, target + frames2);
-        Interlocked.Add(ref sink.Frames, frames2 - start / channels);
+        sink.LengthFrames = Math.Max(sink.LengthFrames, target + blockFrames);
+        Interlocked.Add(ref sink.Frames, blockFrames - start / channels);
         Volatile.Write(ref sink.Peak, peak);
     }
     static void Header(Stream stream, int rate, int channels, long payload)
