@@ -51,7 +51,7 @@ namespace RepoReplay
             // Request runs before the clip checks, so it happens even while nothing can play.
             if (Reader != null) Reader.Request(Math.Max(0, offsetTime));
             var speedChanged = Math.Abs(Speed - nextSpeed) > .0001f;
-            var stopped = force || Playing != playing || speedChanged;
+            var restart = force || Playing != playing || speedChanged;
             Speed = nextSpeed;
             Playing = playing;
             if (StreamClip == null || source == null || Reader == null) return false;
@@ -74,10 +74,10 @@ namespace RepoReplay
                 // anchor.
                 cursor = anchor + read / (double)OutputRate * Speed;
                 // Drift over 0.18 s from the requested time forces a restart.
-                stopped = stopped || Math.Abs(offsetTime - cursor) > .18;
+                restart = restart || Math.Abs(offsetTime - cursor) > .18;
             }
-            else stopped = true;
-            if (stopped)
+            else restart = true;
+            if (restart)
             {
                 source.Stop(); primed = false; anchor = offsetTime; cursor = offsetTime; epoch = written = lastHead = 0; read = 0;
                 if (voiceGain != null) voiceGain.Reset();
