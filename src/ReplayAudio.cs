@@ -461,7 +461,7 @@ public sealed class ReplayAudio : MonoBehaviour
         private void WriteLoop()
         {
             var conversion = new float[MaxSamples]; var bytes = new byte[MaxSamples * 2]; var silence = new byte[4096 * 2];
-            FileStream? output = null; int activeRate = 0, activeChannels = 0; long written = 0; bool published = false;
+            FileStream? output = null; int activeRate = 0, activeChannels = 0; long written = 0; bool completed = false;
             try
             {
                 while (true)
@@ -536,10 +536,10 @@ public sealed class ReplayAudio : MonoBehaviour
                     output.Flush(); output.Dispose(); output = null;
                     File.Move(path + ".partial", path); Published = true;
                 }
-                published = true;
+                completed = true;
             }
             catch (Exception error) { Error = error.GetType().Name + ": " + error.Message; }
-            finally { output?.Dispose(); if (!published) stopping = true; }
+            finally { output?.Dispose(); if (!completed) stopping = true; }
         }
 
         private static void WriteHeader(Stream output, int rate, int channels, long payload)
