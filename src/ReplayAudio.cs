@@ -514,7 +514,7 @@ public sealed class ReplayAudio : MonoBehaviour
                         blockSquares += (double)value * value;
                         // Non-finite values became 0 above. The rest are clamped to −1..1 and
                         // scaled by 32767, so full scale never wraps past a short.
-                        int pcm = (int)Math.Round((double)(Math.Max(-1f, Math.Min(1f, value)) * 32767f));
+                        int pcm = (int)Math.Round(Math.Max(-1f, Math.Min(1f, value)) * 32767f);
                         bytes[index * 2] = (byte)pcm; bytes[index * 2 + 1] = (byte)(pcm >> 8);
                     }
                     // This keeps the file within the int.MaxValue length that PcmReader accepts.

@@ -151,7 +151,7 @@ internal sealed class ReplayPcmReadBank : IDisposable
                 {
                     int blockOffset = (int)(frame % BlockFrames), frames = Math.Min(count, BlockFrames - blockOffset), values = frames * Channels;
                     if (frame >= Frames) { Array.Clear(target, offset, count * Channels); return; }
-                    int available = (int)Math.Min((long)frames, Frames - frame) * Channels; Block block;
+                    int available = (int)Math.Min(frames, Frames - frame) * Channels; Block block;
                     if (blocks.TryGetValue(frame / BlockFrames, out block) && blockOffset * Channels + available <= block.Values.Length) Array.Copy(block.Values, blockOffset * Channels, target, offset, available);
                     else Array.Clear(target, offset, available);
                     if (available < values) Array.Clear(target, offset + available, values - available);
