@@ -197,8 +197,8 @@ public sealed class ReplayVoice : MonoBehaviour {
                   && (node == root || node.IsChildOf(root))) source.Value.Path = NodePath(node, root);
                track.Bindings[source.Key] = source.Value;
             }
-            Transform source_node = track.Player.Anchor; if (source_node == null) continue;
-            Vector3 anchor = source_node.position;
+            Transform anchorNode = track.Player.Anchor; if (anchorNode == null) continue;
+            Vector3 anchor = anchorNode.position;
             // Prefer the voice's own AudioSource position when it is within 5 m of the avatar
             // anchor (squared distance below 25). Otherwise keep the anchor.
             if (track.RecordAnchor != null && Vector3.SqrMagnitude(track.RecordAnchor.position - anchor) < 25)
@@ -378,8 +378,8 @@ public sealed class ReplayVoice : MonoBehaviour {
          writer.Write(861294418); writer.Write(3);
          // This count must use the same Published filter as the loop below, or the reader falls
          // out of step.
-         int remaining = 0; foreach (Track track in tracks) if (track.Sink.Published) remaining++;
-         writer.Write(remaining);
+         int publishedCount = 0; foreach (Track track in tracks) if (track.Sink.Published) publishedCount++;
+         writer.Write(publishedCount);
          foreach (Track track in tracks) {
             if (!track.Sink.Published) continue;
             writer.Write(track.Key ?? ""); writer.Write(track.Name ?? ""); writer.Write(track.File);
