@@ -316,8 +316,8 @@ namespace RepoReplay
             if (rate < 8000) return;
             // The frame count is the interleaved sample count divided by channels, so 2048 stereo
             // samples make 1024 frames.
-            long frames = track.Clock.Stamp(samples.Length / channels, rate, Stopwatch.GetTimestamp(), track.Grouped);
-            archive?.Push(track.Sink, samples, channels, rate, frames);
+            long stamp = track.Clock.Stamp(samples.Length / channels, rate, Stopwatch.GetTimestamp(), track.Grouped);
+            archive?.Push(track.Sink, samples, channels, rate, stamp);
         }
 
         public void StopRecording()
@@ -415,11 +415,11 @@ namespace RepoReplay
                     track.HasActivity = version >= 3;
                     int poseCount = ReplaySoundPose.Count(r, int.MaxValue);
                     for (int p = 0; p < poseCount; p++) track.Poses.Add(ReplaySoundPose.Read(r));
-                    string raw = ReplaySoundPose.SafeSidecar(path, track.File);
+                    string wavPath = ReplaySoundPose.SafeSidecar(path, track.File);
                     // A missing WAV drops the track only after its poses have been read, so the
                     // stream stays aligned. Ids keep their manifest index, which can leave gaps.
-                    if (!File.Exists(raw)) continue;
-                    ReplayPcmReadBank.Reader reader = readers.Add(raw);
+                    if (!File.Exists(wavPath)) continue;
+                    ReplayPcmReadBank.Reader reader = readers.Add(wavPath);
                     GameObject go = new GameObject("RepoReplay.Source." + i, typeof(AudioSource));
                     go.transform.SetParent(transform, false);
                     // For example, a start of 2.0 s and 96000 frames at 48000 Hz give an end of
