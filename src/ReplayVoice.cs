@@ -62,7 +62,7 @@ public sealed class ReplayVoice : MonoBehaviour {
    private long origin, micStart, lastMicPoll, micFrames;
    private int micPosition, micRate, micChannels;
    private float[] micBuffer;
-   private Track localTrack; private float nextScan, volume = 1f, remoteBoostDb, localBoostDb = 24f, mouthSensitivity = .3f;
+   private Track localTrack; private float nextScan, volume = 1f, remoteBoostDb, localBoostDb = 24f, mouthSensitivity = ReplayMouth.DefaultSensitivity;
    private string micStatus = "not started"; private static readonly string[] headFields = { "TTSTransform", "headLookAtTransform", "headUpTransform", "attachPointJawTop" };
    private readonly ReplayRoomAcoustics acoustics = new(); private readonly ReplayMouth mouths = new();
    long playbackPoseRevision;
@@ -80,7 +80,7 @@ public sealed class ReplayVoice : MonoBehaviour {
       ? fallback : Mathf.Clamp(value, 0, 36);
    public float MouthSensitivity { get => mouthSensitivity;
       set => mouthSensitivity =
-         float.IsNaN(value) || float.IsInfinity(value) ? 0.3f : Mathf.Clamp(value, 0f, 4f); }
+         float.IsNaN(value) || float.IsInfinity(value) ? ReplayMouth.DefaultSensitivity : Mathf.Clamp(value, 0f, 4f); }
    public long CapturedLocalFrames => localTrack?.Sink == null ? 0 : Interlocked.Read(ref localTrack.Sink.Frames);
    public float CapturedLocalPeak => localTrack?.Sink?.Peak ?? 0;
    public string MicrophoneStatus => micStatus;
