@@ -611,7 +611,7 @@ namespace RepoReplay {
               w.Write((byte)255); w.Write(batches); w.Write(samples);
             }
             long compressed = raw.Length;
-            raw.Position = 12; using (BinaryWriter pp = new BinaryWriter(raw, Utf8, true)) pp.Write(compressed);
+            raw.Position = 12; using (BinaryWriter prefix = new BinaryWriter(raw, Utf8, true)) prefix.Write(compressed);
             raw.Flush(true);
           }
           if (samples > 0) File.Move(path + ".partial", path);

@@ -648,7 +648,7 @@ internal sealed class ReplayEffects : IDisposable
         public volatile bool Completed, LimitReached;
         public string LimitReason { get; private set; }
         public string Error { get; private set; }
-        int count;
+        int frames;
         public EffectsWriter(string path) { file = path; if (File.Exists(file) || File.Exists(file + ".partial")) throw new IOException("Effects file already exists."); thread = new Thread(Run) { IsBackground = true, Name = "REPO replay effects" }; thread.Start(); }
         public bool Enqueue(Batch batch) { lock (gate) { if (stopping || queue.Count >= 16 || Error != null) return false; queue.Enqueue(batch); Monitor.Pulse(gate); return true; } }
         public void Finish() { lock (gate) { stopping = true; Monitor.Pulse(gate); } thread.Join(); }
@@ -669,16 +669,16 @@ internal sealed class ReplayEffects : IDisposable
                             Batch batch; lock (gate) { while (queue.Count == 0 && !stopping) Monitor.Wait(gate); if (queue.Count == 0 && stopping) break; batch = queue.Dequeue(); }
                             long encoded;
                             using (CountStream size = new CountStream()) using (BinaryWriter probe = new BinaryWriter(size, Encoding.UTF8, true)) { WriteBatch(probe, batch); encoded = size.Length; }
-                            if (decoded + encoded + 16 > MaxDecoded || count >= int.MaxValue) { LimitReached = true; lock (gate) { stopping = true; queue.Clear(); } break; }
+                            if (decoded + encoded + 16 > MaxDecoded || frames >= int.MaxValue) { LimitReached = true; lock (gate) { stopping = true; queue.Clear(); } break; }
                             try { ReplayResources.CheckDisk(file); }
                             catch (ReplayLimitException ex) { LimitReason = ex.Message; LimitReached = true; lock (gate) { stopping = true; queue.Clear(); } break; }
-                            WriteBatch(writer, batch); decoded += encoded; count++;
+                            WriteBatch(writer, batch); decoded += encoded; frames++;
                         }
-                        writer.Write((byte)255); writer.Write(count);
+                        writer.Write((byte)255); writer.Write(frames);
                     }
                     long length = raw.Length; raw.Position = 12; using (BinaryWriter header = new BinaryWriter(raw, Encoding.UTF8, true)) header.Write(length); raw.Flush(true);
                 }
-                if (count > 0) File.Move(temporary, file); else File.Delete(temporary);
+                if (frames > 0) File.Move(temporary, file); else File.Delete(temporary);
             }
             catch (Exception ex) { Error = ex.ToString(); }
             finally { Completed = true; }

@@ -89,9 +89,9 @@ namespace RepoReplay
                 bool win32 = false;
                 try
                 {
-                    ulong availableBytes, fullBytes, freeUserBytes;
+                    ulong availableBytes, fullBytes, totalFreeBytes;
                     // The first output counts only space available to this user.
-                    if (GetDiskFreeSpaceEx(root, out availableBytes, out fullBytes, out freeUserBytes))
+                    if (GetDiskFreeSpaceEx(root, out availableBytes, out fullBytes, out totalFreeBytes))
                     {
                         totalBytes = (long)Math.Min(fullBytes, long.MaxValue);
                         freeBytes = (long)Math.Min(availableBytes, long.MaxValue);
