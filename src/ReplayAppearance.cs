@@ -305,7 +305,7 @@ namespace RepoReplay {
         Sample first = samples[lo];
         Sample second = samples[Math.Min(lo + 1, samples.Count - 1)];
         float blend = second.Time > first.Time && second.Time - first.Time <= .0755f
-          ? Mathf.Clamp01(((float)time - first.Time) / (second.Time - first.Time)) : 0f;
+          ? Mathf.Clamp01((time - first.Time) / (second.Time - first.Time)) : 0f;
         if (track.Target == null && !Resolve(track)) continue;
         Apply(track, first, second, blend);
       }
