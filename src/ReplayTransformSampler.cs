@@ -45,9 +45,9 @@ namespace RepoReplay
                     return;
                 }
 
-                var late = Source.parameters;
-                var output = new List<Parameter>(late.Length);
-                foreach (var parameter in late)
+                var sourceParameters = Source.parameters;
+                var output = new List<Parameter>(sourceParameters.Length);
+                foreach (var parameter in sourceParameters)
                 {
                     if (parameter.type == AnimatorControllerParameterType.Float || parameter.type == AnimatorControllerParameterType.Int ||
                         parameter.type == AnimatorControllerParameterType.Bool)
@@ -90,40 +90,40 @@ namespace RepoReplay
             {
                 var node = nodes[nodeIndex];
                 var old = previous == null ? null : previous.Nodes[nodeIndex];
-                NodeState late;
+                NodeState state;
                 if (node == null)
                 {
                     // A destroyed node counts as unchanged if it already matched the disabled
                     // pose.
                     if (Same(old, false, Vector3.zero, Quaternion.identity, Vector3.one))
                     {
-                        late = old;
+                        state = old;
                         ReusedNodeStates++;
                     }
-                    else late = DisabledNode;
+                    else state = DisabledNode;
                 }
                 else
                 {
-                    Vector3 lateP; Quaternion lateQ;
+                    Vector3 position; Quaternion rotation;
                     // The root is sampled in world space, its children in local space.
-                    if (nodeIndex == 0) node.GetPositionAndRotation(out lateP, out lateQ);
-                    else node.GetLocalPositionAndRotation(out lateP, out lateQ);
-                    var lateScale = nodeIndex == 0 ? node.lossyScale : node.localScale;
+                    if (nodeIndex == 0) node.GetPositionAndRotation(out position, out rotation);
+                    else node.GetLocalPositionAndRotation(out position, out rotation);
+                    var scale = nodeIndex == 0 ? node.lossyScale : node.localScale;
                     // The root always counts as active here; the entity's own activity is tracked
                     // by alive.
                     var nodeAlive = nodeIndex == 0 || node.gameObject.activeSelf;
-                    if (Same(old, nodeAlive, lateP, lateQ, lateScale))
+                    if (Same(old, nodeAlive, position, rotation, scale))
                     {
-                        late = old;
+                        state = old;
                         ReusedNodeStates++;
                     }
                     else
                     {
-                        late = new NodeState {
+                        state = new NodeState {
                             Active = nodeAlive,
-                            Position = new Vec3(lateP.x, lateP.y, lateP.z),
-                            Rotation = new Quat(lateQ.x, lateQ.y, lateQ.z, lateQ.w),
-                            Scale = new Vec3(lateScale.x, lateScale.y, lateScale.z)
+                            Position = new Vec3(position.x, position.y, position.z),
+                            Rotation = new Quat(rotation.x, rotation.y, rotation.z, rotation.w),
+                            Scale = new Vec3(scale.x, scale.y, scale.z)
                         };
                         AllocatedNodeStates++;
                     }
@@ -132,12 +132,12 @@ namespace RepoReplay
                 // The list is built only at the first change, copying the unchanged prefix. With
                 // no previous sample, index 0 always differs, so previous is never read while
                 // null.
-                if (changedNodes == null && !ReferenceEquals(late, old))
+                if (changedNodes == null && !ReferenceEquals(state, old))
                 {
                     changedNodes = new List<NodeState>(nodes.Length);
                     for (var copy = 0; copy < nodeIndex; copy++) changedNodes.Add(previous.Nodes[copy]);
                 }
-                if (changedNodes != null) changedNodes.Add(late);
+                if (changedNodes != null) changedNodes.Add(state);
             }
             // previous.Nodes is only reached when no node changed, which needs a previous sample.
             var nodeStates = changedNodes ?? previous.Nodes;
@@ -166,24 +166,24 @@ namespace RepoReplay
                 if (cache.Source == null || cache.Controller == null || !cache.Source.isInitialized) continue;
                 foreach (var parameter in cache.Parameters)
                 {
-                    float late;
+                    float value;
                     switch (parameter.Type)
                     {
-                        case AnimatorControllerParameterType.Float: late = cache.Source.GetFloat(parameter.Hash); break;
-                        case AnimatorControllerParameterType.Int: late = cache.Source.GetInteger(parameter.Hash); break;
+                        case AnimatorControllerParameterType.Float: value = cache.Source.GetFloat(parameter.Hash); break;
+                        case AnimatorControllerParameterType.Int: value = cache.Source.GetInteger(parameter.Hash); break;
                         // Bools are stored as 1 or 0, and ints as float.
-                        default: late = cache.Source.GetBool(parameter.Hash) ? 1 : 0; break;
+                        default: value = cache.Source.GetBool(parameter.Hash) ? 1 : 0; break;
                     }
                     // Values are matched by position, and reuse needs equal hash, type, path and
                     // exact value.
                     var existing = old != null && valueIndex < old.Count ? old[valueIndex] : null;
-                    var same = existing != null && existing.Hash == parameter.Hash && existing.Type == (int)parameter.Type && existing.Path == cache.Path && existing.Value == late;
+                    var same = existing != null && existing.Hash == parameter.Hash && existing.Type == (int)parameter.Type && existing.Path == cache.Path && existing.Value == value;
                     if (!same && changed == null)
                     {
                         changed = new List<AnimatorValue>(Math.Max(valueIndex + 1, old == null ? 0 : old.Count));
                         for (var copy = 0; copy < valueIndex; copy++) changed.Add(old[copy]);
                     }
-                    if (changed != null) changed.Add(same ? existing : new AnimatorValue { Path = cache.Path, Hash = parameter.Hash, Type = (int)parameter.Type, Value = late });
+                    if (changed != null) changed.Add(same ? existing : new AnimatorValue { Path = cache.Path, Hash = parameter.Hash, Type = (int)parameter.Type, Value = value });
                     valueIndex++;
                 }
             }
