@@ -173,8 +173,8 @@ namespace RepoReplay
             {
                 Component cursor = cursors[i] as Component;
                 if (cursor == null || !cursor.gameObject.scene.IsValid() || !cursor.gameObject.scene.isLoaded) continue;
-                Behaviour active = cursor as Behaviour;
-                if (active != null && !active.enabled) continue;
+                Behaviour cursorBehaviour = cursor as Behaviour;
+                if (cursorBehaviour != null && !cursorBehaviour.enabled) continue;
                 Renderer[] renderers = cursor.GetComponentsInChildren<Renderer>(true);
                 for (int j = 0; j < renderers.Length; j++)
                     if (renderers[j] != null && !cursorRenderers.ContainsKey(renderers[j]))
