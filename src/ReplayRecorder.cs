@@ -30,7 +30,7 @@ namespace RepoReplay
         private long originTicks;
         private double nextTick;
         private float nextScan, nextResourceCheck;
-        private int nextId, ticks;
+        private int nextId, writtenFrames;
 
         /// <summary>
         /// Nodes, Parents and Definition.Nodes share one index: entry i of each describes the same
@@ -102,7 +102,7 @@ namespace RepoReplay
             targetMap.Clear();
             nextResourceCheck = 0f;
             mediaWarning = null;
-            tracked.Clear(); bindings.Clear(); nextId = 1; ticks = 0;
+            tracked.Clear(); bindings.Clear(); nextId = 1; writtenFrames = 0;
             sampleMs = maximumSampleMs = pumpMs = maximumPumpMs = maximumDiscoveryMs = maximumEffectsMs = maximumAssetsMs = 0;
             sampleCount = pumpCount = 0; lastFrameTime = maximumGap = 0f;
             // If any step fails, stop every capture that may have started, release writer and
@@ -176,9 +176,9 @@ namespace RepoReplay
                 foreach (var item in tracked.Values)
                     if (item.Root != null)
                         frame.States.Add(item.Sampler.Sample(item.Definition.Id));
-                // ticks counts only frames the writer accepted. Frames it rejects show up in
+                // writtenFrames counts only frames the writer accepted. Frames it rejects show up in
                 // DroppedFrames.
-                if (writer.WriteFrame(frame)) ticks++;
+                if (writer.WriteFrame(frame)) writtenFrames++;
                 double spent = (Stopwatch.GetTimestamp() - sampleStarted) * 1000.0 / Stopwatch.Frequency;
                 sampleMs += spent; maximumSampleMs = Math.Max(maximumSampleMs, spent); sampleCount++;
                 maximumGap = Math.Max(maximumGap, t - lastFrameTime); lastFrameTime = t;
@@ -357,7 +357,7 @@ namespace RepoReplay
                 // Stop.
                 finalizations.Add(new Finalization { Task = finalization, Visuals = closingVisuals, Writer = closingWriter, Path = path, Warning = mediaWarning });
                 owner.Status = "Finalizing " + Path.GetFileName(path);
-                owner.LogInfo("RECORDING METRICS frames=" + ticks + " entities=" + tracked.Count + " sampleAvgMs=" + (sampleMs / Math.Max(1, sampleCount)).ToString("F3") + " sampleMaxMs=" + maximumSampleMs.ToString("F3") + " maxGap=" + maximumGap.ToString("F3") + " effectsAssetAvgMs=" + (pumpMs / Math.Max(1, pumpCount)).ToString("F3") + " effectsAssetMaxMs=" + maximumPumpMs.ToString("F3") + " discoverMaxMs=" + maximumDiscoveryMs.ToString("F3") + " fxMaxMs=" + maximumEffectsMs.ToString("F3") + " assetMaxMs=" + maximumAssetsMs.ToString("F3") + " audioMaxMs=" + owner.SpatialAudio?.MaxRecordingTickMilliseconds.ToString("F3") + " dropped=" + closingWriter.DroppedFrames);
+                owner.LogInfo("RECORDING METRICS frames=" + writtenFrames + " entities=" + tracked.Count + " sampleAvgMs=" + (sampleMs / Math.Max(1, sampleCount)).ToString("F3") + " sampleMaxMs=" + maximumSampleMs.ToString("F3") + " maxGap=" + maximumGap.ToString("F3") + " effectsAssetAvgMs=" + (pumpMs / Math.Max(1, pumpCount)).ToString("F3") + " effectsAssetMaxMs=" + maximumPumpMs.ToString("F3") + " discoverMaxMs=" + maximumDiscoveryMs.ToString("F3") + " fxMaxMs=" + maximumEffectsMs.ToString("F3") + " assetMaxMs=" + maximumAssetsMs.ToString("F3") + " audioMaxMs=" + owner.SpatialAudio?.MaxRecordingTickMilliseconds.ToString("F3") + " dropped=" + closingWriter.DroppedFrames);
             }
             catch (Exception failure)
             {
