@@ -91,10 +91,10 @@ internal static class GameIntegration
         if (moduleType == null) return header;
         // FindObjectsOfTypeAll also returns prefab assets, and IsRuntime keeps only instances in
         // the active scene.
-        var templates = Resources.FindObjectsOfTypeAll(moduleType);
-        for (var i = 0; i < templates.Length; i++)
+        var modules = Resources.FindObjectsOfTypeAll(moduleType);
+        for (var i = 0; i < modules.Length; i++)
         {
-            if (templates[i] is not Component component || !IsRuntime(component)) continue;
+            if (modules[i] is not Component component || !IsRuntime(component)) continue;
             var item = component.transform;
             header.Rooms.Add(new RoomRecord
             {
@@ -201,10 +201,10 @@ internal static class GameIntegration
             }
             if (up != ancestor || offset > maxVisualDepth) continue;
             var avatars = ancestor.GetComponentsInChildren(avatarType, true);
-            var module = GameType("Module");
-            var enclosingLoad = module != null && ancestor.GetComponentInChildren(module, true)
+            var moduleType = GameType("Module");
+            var holdsModule = moduleType != null && ancestor.GetComponentInChildren(moduleType, true)
                 != null;
-            if (avatars.Length == 1 && avatars[0] == avatar && !enclosingLoad
+            if (avatars.Length == 1 && avatars[0] == avatar && !holdsModule
                 && ancestor.GetComponentsInChildren<Transform>(true).Length
                     <= maxNodesPerSubtree)
                 return ancestor;
@@ -347,11 +347,11 @@ internal static class GameIntegration
         if (string.IsNullOrEmpty(path)) return;
         if (bundle)
         {
-            var child = Read(reference, "resourcePath") as string;
+            var assetPath = Read(reference, "resourcePath") as string;
             // Bundle paths have the form "bundle:<bundle>|<asset>", for example
             // "bundle:items|Cart". The lowercase resourcePath member is preferred as the asset
             // part when present.
-            path = "bundle:" + bundle.name + "|" + (child ?? path);
+            path = "bundle:" + bundle.name + "|" + (assetPath ?? path);
         }
         if (!string.IsNullOrEmpty(name)) ResourcePaths[CleanName(name)] = path;
     }
@@ -364,10 +364,10 @@ internal static class GameIntegration
             var separator = path.IndexOf('|', 7);
             if (separator < 0) return null;
             var bundleName = path.Substring(7, separator - 7);
-            var childName = path[(separator + 1)..];
+            var assetName = path[(separator + 1)..];
             foreach (var bundle in AssetBundle.GetAllLoadedAssetBundles())
                 if (bundle && bundle.name == bundleName)
-                    return bundle.LoadAsset<GameObject>(childName);
+                    return bundle.LoadAsset<GameObject>(assetName);
             return null;
         }
         return Resources.Load<GameObject>(path);
