@@ -89,9 +89,9 @@ internal static class ReplayLibrary
             // errors are swallowed so the original exception is the one rethrown.
             foreach (ReplayBundleFile source in moved.AsEnumerable().Reverse())
             {
-                string moved_path = Path.Combine(folder, source.Name);
-                if (File.Exists(moved_path) && !File.Exists(source.FullPath))
-                    try { File.Move(moved_path, source.FullPath); } catch { }
+                string movedPath = Path.Combine(folder, source.Name);
+                if (File.Exists(movedPath) && !File.Exists(source.FullPath))
+                    try { File.Move(movedPath, source.FullPath); } catch { }
             }
             // The new trash folder is removed only when empty. A manifest or a file that could not
             // be moved back keeps it in place.
