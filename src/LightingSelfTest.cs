@@ -52,18 +52,18 @@ static class LightingSelfTest {
     surface.GetComponent<Renderer>().enabled=false;far.GetComponent<Renderer>().enabled=false;foreach(var l in cameraRoot.GetComponentsInChildren<Light>(true))l.enabled=false;propLight.GetComponent<Light>().enabled=false;
     c.Replay=SceneManager.CreateScene("RepoReplayLightingFixturePlayback");SceneManager.SetActiveScene(c.Replay);c.Loaded=ReplayVisualArchive.Load(archive);var root=c.Loaded.BuildEnvironment(c.Replay);var after=Render(cam,c,"midtone-after.png");
     // The texels are grey, so the red channel stands for all three.
-    float delta=0; for(int x=0;x<3;x++){var bb=before.GetPixel(32+x*64,32);var aa=after.GetPixel(32+x*64,32);delta=Mathf.Max(delta,Mathf.Abs(bb.r-aa.r));c.Log.AppendLine("MIDTONE "+x+" original="+bb+" archived="+aa+" delta="+Mathf.Abs(bb.r-aa.r));}
+    float delta=0; for(int x=0;x<3;x++){var original=before.GetPixel(32+x*64,32);var archived=after.GetPixel(32+x*64,32);delta=Mathf.Max(delta,Mathf.Abs(original.r-archived.r));c.Log.AppendLine("MIDTONE "+x+" original="+original+" archived="+archived+" delta="+Mathf.Abs(original.r-archived.r));}
     // The tolerance is 3/255, about 0.0118 in 0..1 colour.
     c.Log.AppendLine("MIDTONE maximum delta="+delta);File.WriteAllText(c.Report!,c.Log.ToString());Require(delta<=3F/255F,"Midtone archive roundtrip changes native rendered brightness (possible sRGB readback defect).");
     // The unlit midtone shader ignores lamps, so the rebuilt renderers switch to a lit material
     // before the lamp checks.
     var lit=new Material(SupportedShader(true)){color=new Color(.5F,.5F,.5F,1),name="Fixture lit material"};c.Owned.Add(lit);c.Log.AppendLine("LightingShader="+lit.shader.name);foreach(var r in root.GetComponentsInChildren<Renderer>(true))r.sharedMaterial=lit;
-    // pastOld is the negative control: the far quad with every fixture lamp off.
-    cam.transform.position+=Vector3.right*100;float pastOld=Average(Render(cam,c,"far-before-camera-attachment.png"));c.Loaded.AttachCameraLighting(cam,null);
+    // controlFar is the negative control: the far quad with every fixture lamp off.
+    cam.transform.position+=Vector3.right*100;float controlFar=Average(Render(cam,c,"far-before-camera-attachment.png"));c.Loaded.AttachCameraLighting(cam,null);
     var liveLights=cam.GetComponentsInChildren<Light>(true).Where(x=>x.name.StartsWith("Replay ",System.StringComparison.Ordinal)).ToArray();Require(liveLights.Length==4,"Expected four camera-local lamp copies.");
     foreach(var l in liveLights){Require(l.transform.parent==cam.transform,"Camera lamp is not camera-local.");Require(l.cullingMask==(1<<29)&&l.renderMode==LightRenderMode.ForcePixel,"Light mask/per-pixel mode changed.");}
     // Attached lamps must raise average brightness by more than .03 over the control.
-    float liveCase1=Average(Render(cam,c,"far-after-camera-attachment.png"));c.Log.AppendLine("FAR ROOM negativeControl="+pastOld+" attachedNativeLamps="+liveCase1+" cameraDistance=100");Require(liveCase1>pastOld+.03F,"Camera-local lamps do not light the far-room surface.");
+    float attachedFar=Average(Render(cam,c,"far-after-camera-attachment.png"));c.Log.AppendLine("FAR ROOM negativeControl="+controlFar+" attachedNativeLamps="+attachedFar+" cameraDistance=100");Require(attachedFar>controlFar+.03F,"Camera-local lamps do not light the far-room surface.");
     cam.transform.position+=new Vector3(17,5,4);cam.transform.rotation=Quaternion.Euler(13,81,0);foreach(var l in liveLights)Require(Vector3.Distance(l.transform.localPosition,new Vector3(0,.25F,1))<.0001F,"Camera movement changed a lamp's recorded local offset.");
     // The camera returns to the far quad at z -3 with the live lamps off, so the legacy check
     // starts from the same view as the control.
@@ -71,13 +71,13 @@ static class LightingSelfTest {
     var legacyPath=Path.Combine(c.Folder,"legacy-lighting.repo_rep");WriteLegacyFixture(legacyPath,origin);c.Legacy=ReplayVisualArchive.Load(legacyPath);var legacyRoot=c.Legacy.BuildEnvironment(c.Replay);
     // A v2 file has no camera identity, so all five lights must stay in the environment. Far-room
     // brightness must stay within .01 of the control.
-    c.Legacy.AttachCameraLighting(cam,null);Require(cam.GetComponentsInChildren<Light>(true).Count(x=>x.enabled&&x.name.StartsWith("Replay ",System.StringComparison.Ordinal))==0,"v2 preview lamps were guessed as actual-camera lamps.");Require(legacyRoot.GetComponentsInChildren<Light>(true).Length==5,"v2 preview/map lights did not stay static.");float legacyFar=Average(Render(cam,c,"legacy-v2-far-camera-lamps.png"));Require(legacyFar<pastOld+.01F,"v2 preview lamps contaminated the distant room.");c.Log.AppendLine("LEGACY v2 preview lamps stayed static; far-room brightness="+legacyFar+"; no camera identity guessed.");
-    string postBefore=Snapshot(ReplayPostProcessing.Capture());c.Post=ReplayPostProcessing.Attach(native!,cam,ReplayPostProcessing.Capture());if(c.Post!=null){var cg=c.Post.GetType().GetField("owned",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(c.Post);
-      var profile=((IEnumerable<UnityEngine.Object>)cg).FirstOrDefault(x=>x!=null&&x.GetType().Name=="ColorGrading");Require(profile!=null,"Replay color-grading clone is missing.");
-      var gamma=profile.GetType().GetField("gamma").GetValue(profile);var val=gamma.GetType().GetField("value");var old=(Vector4)val.GetValue(gamma);
+    c.Legacy.AttachCameraLighting(cam,null);Require(cam.GetComponentsInChildren<Light>(true).Count(x=>x.enabled&&x.name.StartsWith("Replay ",System.StringComparison.Ordinal))==0,"v2 preview lamps were guessed as actual-camera lamps.");Require(legacyRoot.GetComponentsInChildren<Light>(true).Length==5,"v2 preview/map lights did not stay static.");float legacyFar=Average(Render(cam,c,"legacy-v2-far-camera-lamps.png"));Require(legacyFar<controlFar+.01F,"v2 preview lamps contaminated the distant room.");c.Log.AppendLine("LEGACY v2 preview lamps stayed static; far-room brightness="+legacyFar+"; no camera identity guessed.");
+    string postBefore=Snapshot(ReplayPostProcessing.Capture());c.Post=ReplayPostProcessing.Attach(native!,cam,ReplayPostProcessing.Capture());if(c.Post!=null){var owned=c.Post.GetType().GetField("owned",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(c.Post);
+      var colorGrading=((IEnumerable<UnityEngine.Object>)owned).FirstOrDefault(x=>x!=null&&x.GetType().Name=="ColorGrading");Require(colorGrading!=null,"Replay color-grading clone is missing.");
+      var gamma=colorGrading.GetType().GetField("gamma").GetValue(colorGrading);var valueField=gamma.GetType().GetField("value");var old=(Vector4)valueField.GetValue(gamma);
       // The clone is bumped and its native values are compared with the earlier snapshot. The
       // clone value is then set back.
-      val.SetValue(gamma,new Vector4(old.x,old.y,old.z,old.w+.1F));Require(Snapshot(ReplayPostProcessing.Capture())==postBefore,"Replay gamma clone mutated the native game profile.");val.SetValue(gamma,old);
+      valueField.SetValue(gamma,new Vector4(old.x,old.y,old.z,old.w+.1F));Require(Snapshot(ReplayPostProcessing.Capture())==postBefore,"Replay gamma clone mutated the native game profile.");valueField.SetValue(gamma,old);
       c.Log.AppendLine("POSTPROCESS isolated clone effects="+c.Post.EffectCount+" native gamma="+old+" source remained unchanged.");
       // Pixel 96,32 is the .5 midtone texel.
       foreach(var r in root.GetComponentsInChildren<Renderer>(true))r.sharedMaterial=m;var postCapture=Render(cam,c,"midtone-native-gamma-stack.png");c.Log.AppendLine("POSTPROCESS midpoint with native gamma="+postCapture.GetPixel(96,32));c.Post.Dispose();c.Post=null;
