@@ -144,7 +144,7 @@ namespace RepoReplay
                 // No yield happens between these snapshots and the direct Update call, so
                 // frame-driven Updates cannot change the counts. That is why the check below
                 // expects exactly one skip.
-                var before = test.OriginalUpdates;
+                var originalBefore = test.OriginalUpdates;
                 var skipBefore = test.SkippedUpdates;
                 var suppressedBefore = test.Gate.SuppressedCallbackCount;
                 test.Ui.Visible = true;
@@ -153,8 +153,8 @@ namespace RepoReplay
                 AssertHidden(test);
                 Require(!Cursor.visible && Cursor.lockState == CursorLockMode.None, "OS cursor not hidden/unlocked while overlay is visible");
                 test.MenuUpdate.Invoke(test.Menu, null);
-                Require(test.OriginalUpdates == before && test.SkippedUpdates == skipBefore + 1 && test.Gate.SuppressedCallbackCount > suppressedBefore,
-                    "MenuManager.Update was not suppressed by the real gate prefix (__runOriginal=" + (test.OriginalUpdates != before) + ", skipped=" + (test.SkippedUpdates - skipBefore) + ", suppressed=" + (test.Gate.SuppressedCallbackCount - suppressedBefore) + ")");
+                Require(test.OriginalUpdates == originalBefore && test.SkippedUpdates == skipBefore + 1 && test.Gate.SuppressedCallbackCount > suppressedBefore,
+                    "MenuManager.Update was not suppressed by the real gate prefix (__runOriginal=" + (test.OriginalUpdates != originalBefore) + ", skipped=" + (test.SkippedUpdates - skipBefore) + ", suppressed=" + (test.Gate.SuppressedCallbackCount - suppressedBefore) + ")");
                 var guarded = AssertNativeClickQueriesFalse(test);
                 Require(guarded > 0, "No native click query could be verified");
                 File.AppendAllText(test.Report, $"Captured: MenuManager.Update postfix observed __runOriginal=false ({test.SkippedUpdates} skipped); {guarded} native bool hover/click query paths returned false; all native cursor visuals disabled.\n");
@@ -167,7 +167,7 @@ namespace RepoReplay
                 yield return new WaitForEndOfFrame();
                 // Frame-driven Updates ran during the waits above, and none may have reached the
                 // original.
-                Require(test.OriginalUpdates == before, "Native menu Update escaped while the overlay was visible");
+                Require(test.OriginalUpdates == originalBefore, "Native menu Update escaped while the overlay was visible");
                 AssertHidden(test);
                 var cursorTexture = typeof(ReplayInputGate).GetField("cursorTexture", instance)?.GetValue(test.Gate) as Texture2D;
                 // The texture is required only when the window has focus; otherwise its state is
@@ -203,7 +203,7 @@ namespace RepoReplay
                 suppressedBefore = test.Gate.SuppressedCallbackCount;
                 skipBefore = test.SkippedUpdates;
                 test.MenuUpdate.Invoke(test.Menu, null);
-                Require(test.OriginalUpdates == before && test.SkippedUpdates == skipBefore + 1 && test.Gate.SuppressedCallbackCount > suppressedBefore,
+                Require(test.OriginalUpdates == originalBefore && test.SkippedUpdates == skipBefore + 1 && test.Gate.SuppressedCallbackCount > suppressedBefore,
                     "Native menu received the overlay-closing frame");
                 Require(AssertNativeClickQueriesFalse(test) > 0, "Closing-frame native click guard missing");
                 // Allows up to eight frames for the gate to release after the barrier frame.
@@ -215,9 +215,9 @@ namespace RepoReplay
                 Require(!test.Gate.Capturing && !ReplayInputGate.BlocksNativeMenu, "Native input did not resume after the released-frame barrier");
                 Require(test.ReleaseObserved == 1 && test.ReleaseError == null, test.ReleaseError ?? "Exact Release state was not observed");
                 // No yield before this call, so exactly one original run is expected.
-                var callerBefore = test.OriginalUpdates;
+                var originalBeforeCall = test.OriginalUpdates;
                 test.MenuUpdate.Invoke(test.Menu, null);
-                Require(test.OriginalUpdates == callerBefore + 1, "Native MenuManager.Update did not resume after gate release");
+                Require(test.OriginalUpdates == originalBeforeCall + 1, "Native MenuManager.Update did not resume after gate release");
                 File.AppendAllText(test.Report, $"Released: closing-frame Update/click queries blocked; Release postfix observed exact renderer/Graphic enabled and Cursor visible/lock baseline; native Update resumed. Suppressed callbacks={test.Gate.SuppressedCallbackCount}.\n");
             }
             finally
