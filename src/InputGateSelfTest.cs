@@ -176,7 +176,7 @@ namespace RepoReplay
                 {
                     Require(cursorTexture != null, "Software pointer was not drawn by the real OnGUI repaint path");
                 }
-                File.AppendAllText(test.Report, $"Software cursor: texture-created={cursorTexture != null}, focused={Application.isFocused}, mouse={Input.mousePosition}, screen={Screen.width}x{Screen.height}, GUI depths={-20000} / {-10000}.\n");
+                File.AppendAllText(test.Report, $"Software cursor: texture-created={cursorTexture != null}, focused={Application.isFocused}, mouse={Input.mousePosition}, screen={Screen.width}x{Screen.height}, GUI depths={ReplayInputGate.CursorDepth} / {ReplayInputGate.OverlayDepth}.\n");
 
                 // The screenshot is written at the end of a later frame, so the run waits up to
                 // four frames and then reports it as pending instead of failing.
