@@ -21,7 +21,7 @@ internal static class SpatialAudioSelfTest
         // C# forbids yield inside a try with a catch, so the steps are advanced by hand. Any
         // exception from a step runs Cleanup, writes FAIL with the exception and stops. Cleanup
         // runs exactly once on either path.
-        var steps=Steps(owner,c); while(true){bool more;object y;Exception error=null;try{more=steps.MoveNext();y=more?steps.Current:null;}catch(Exception e){more=false;y=null;error=e;}if(error!=null){Cleanup(c);File.AppendAllText(c.Report,"FAIL: "+error+"\n");owner.LogFailure(error);yield break;}if(!more){break;}yield return y;}
+        var steps=Steps(owner,c); while(true){bool more;object current;Exception error=null;try{more=steps.MoveNext();current=more?steps.Current:null;}catch(Exception e){more=false;current=null;error=e;}if(error!=null){Cleanup(c);File.AppendAllText(c.Report,"FAIL: "+error+"\n");owner.LogFailure(error);yield break;}if(!more){break;}yield return current;}
         Cleanup(c);
     }
     private static IEnumerator Steps(Plugin owner,Context c)
