@@ -48,12 +48,12 @@ namespace RepoReplay
         // exists: the config value is updated now and applied on Initialize.
         public float MouthSensitivity
         {
-            get { return Voice != null ? Voice.MouthSensitivity : (mouthSensitivity != null ? mouthSensitivity.Value : 0.3f); }
+            get { return Voice != null ? Voice.MouthSensitivity : (mouthSensitivity != null ? mouthSensitivity.Value : ReplayMouth.DefaultSensitivity); }
             set
             {
                 // NaN or infinity falls back to the 0.30 default; anything else is clamped to
                 // 0..4. Example: 5 becomes 4 and -1 becomes 0.
-                var v = float.IsNaN(value) || float.IsInfinity(value) ? 0.3f : Mathf.Clamp(value, 0f, 4f);
+                var v = float.IsNaN(value) || float.IsInfinity(value) ? ReplayMouth.DefaultSensitivity : Mathf.Clamp(value, 0f, 4f);
                 if (Voice != null) Voice.MouthSensitivity = v;
                 // The config entry is only written when the value actually changed.
                 if (mouthSensitivity != null && mouthSensitivity.Value != v) mouthSensitivity.Value = v;
@@ -157,7 +157,7 @@ namespace RepoReplay
             autoRecord = Config.Bind("Recording", "AutoRecord", true, "Record generated mission levels automatically. The configured Record shortcut manually starts/stops.");
             localVoiceBoost = Config.Bind("Playback", "LocalVoiceBoostDb", 24f, "Playback gain for raw independent local microphone, in dB (0..36), with peak limiting. Original recordings stay unchanged.");
             remoteVoiceBoost = Config.Bind("Playback", "RemoteVoiceBoostDb", 0f, "Playback gain for received game voice chat, in dB (0..36).");
-            mouthSensitivity = Config.Bind("Playback", "MouthSensitivity", 0.3f,
+            mouthSensitivity = Config.Bind("Playback", "MouthSensitivity", ReplayMouth.DefaultSensitivity,
                 new ConfigDescription("Local replay talking sensitivity (0..4). 0 closes the talking jaw; 0.30 is the default. Independent of voice volume. Adjustable in AUDIO / MY MOUTH, including while paused.",
                     new AcceptableValueRange<float>(0f, 4f)));
             independentMic = Config.Bind("Recording", "IndependentMicrophone", true, "Record your microphone independently of game mute/PTT, including solo. Toggle MIC in the archive. Does not transmit voice to peers.");
