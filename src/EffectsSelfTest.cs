@@ -100,7 +100,7 @@ namespace RepoReplay
                     position = new Vector3(0, 1, 0), startLifetime = 10f,
                     startSize = .2f, startColor = Color.red, randomSeed = 777
                 }, 1);
-                // Pausing stops the particle from moving or ageing, so the y = 3 written at 149 is
+                // Pausing stops the particle from moving or ageing, so the y = 3 written below is
                 // the value recorded at tick 1.
                 particles.Pause(false);
                 GameObject nonRenderingObject =
@@ -117,7 +117,7 @@ namespace RepoReplay
                 var nonRenderingRenderer = nonRenderingObject
                     .GetComponent<ParticleSystemRenderer>();
                 // A RenderMode.None emitter with no material must produce neither a replay root
-                // nor a missing asset, as checked at 173 and 176.
+                // nor a missing asset, as checked after playback starts.
                 nonRenderingRenderer.renderMode = ParticleSystemRenderMode.None;
                 nonRenderingRenderer.sharedMaterial = null;
                 Type textType = FindType("TMPro.TextMeshPro");
@@ -137,7 +137,7 @@ namespace RepoReplay
                 MeshFilter meshFilter = counterObject.GetComponent<MeshFilter>();
                 Require(counterRenderer != null && meshFilter != null
                     && meshFilter.sharedMesh != null, "Counter mesh was not generated");
-                // Taken before capture starts, to compare with the tick-0 playback at 234.
+                // Taken before capture starts, to compare with the tick-0 playback below.
                 Vector4[] before = Uvs(meshFilter.sharedMesh);
                 archive = ReplayVisualArchive.BeginCapture(directory,
                     new List<Transform>
@@ -170,8 +170,8 @@ namespace RepoReplay
                 // Nulled after Dispose so the cleanup does not dispose it again.
                 archive = null;
                 // Source roots and the material are destroyed before playback so the replay has to
-                // rebuild them from the archive. The texture and the mesh stay alive so 188 and
-                // 218 can check the restored copies are different instances.
+                // rebuild them from the archive. The texture and the mesh stay alive so the checks
+                // below can tell that the restored copies are different instances.
                 foreach (GameObject root in sourceScene.GetRootGameObjects())
                     UnityEngine.Object.Destroy(root);
                 UnityEngine.Object.Destroy(ownedMaterial);
