@@ -524,9 +524,9 @@ namespace RepoReplay
                     if (keyframe != null)
                     {
                         // Keyframes past the duration are pinned to the end of the bar.
-                        float dx = seek.x + seek.width *
+                        float keyframeX = seek.x + seek.width *
                             Mathf.Clamp01(keyframe.Time / duration);
-                        HudTheme.Fill(R(dx - 3f * scale, seek.y - 4f * scale,
+                        HudTheme.Fill(R(keyframeX - 3f * scale, seek.y - 4f * scale,
                             6f * scale, 6f * scale), HudTheme.Amber);
                     }
                 }
